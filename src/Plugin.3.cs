@@ -407,7 +407,7 @@ namespace GeoMythicaAccess
                 float now = Time.realtimeSinceStartup;
                 // Everything below, announcements and beacon included, runs only in the Starting
                 // state.
-                if (gm.dungeon.combatController.state != CombatController.States.Starting) return;
+                if (gm.dungeon.combatController.state != CombatController.States.None) return;
                 bool tgtExplicit;
                 ActorInstance cur = ResolveTarget(p, false, out tgtExplicit);
                 // A new controlled character drops the old target memory. Clearing tgtHadExplicit
@@ -430,7 +430,7 @@ namespace GeoMythicaAccess
                     tgtInReachSpoken = true;
                     tgtInReachPending = true;
                     if (cur != null && (Sfx.speakTargets
-                        && gm.dungeon.combatController.state == CombatController.States.Starting))
+                        && gm.dungeon.combatController.state == CombatController.States.None))
                     {
                         // target acquired: say it
                         tgtHadExplicit = true;
@@ -442,7 +442,7 @@ namespace GeoMythicaAccess
                     }
                     else if (cur == null && tgtHadExplicit && old != null
                         && (Sfx.speakTargets
-                        && gm.dungeon.combatController.state == CombatController.States.Starting))
+                        && gm.dungeon.combatController.state == CombatController.States.None))
                     {
                         tgtHadExplicit = false;
                         // A dead or hidden old target is named as defeated before "No target".
@@ -454,7 +454,7 @@ namespace GeoMythicaAccess
                 // A range change is spoken once it has held for half a second,
                 // at most every 1.5 seconds.
                 if (cur != null && cur is NpcInstance && Sfx.speakTargets
-                    && gm.dungeon.combatController.state == CombatController.States.Starting)
+                    && gm.dungeon.combatController.state == CombatController.States.None)
                 {
                     bool reach = InReach(p, cur);
                     // Any flip restarts the half-second hold. A value is spoken only once it has
@@ -492,7 +492,7 @@ namespace GeoMythicaAccess
         {
             if (!Sfx.beaconOn || !Sfx.ready) return;
             if (gm.dungeon.mode != DungeonInstance.DungeonModes.Combat) return;
-            if (gm.dungeon.combatController.state != CombatController.States.Starting) return;
+            if (gm.dungeon.combatController.state != CombatController.States.None) return;
             if (now < beaconNext) return;
             bool explicitTgt;
             ActorInstance t = ResolveTarget(p, Sfx.beaconNearest, out explicitTgt);

@@ -114,7 +114,7 @@ namespace GeoMythicaAccess
         private void EscortTick(CharacterInstance p, float now)
         {
             if (!Sfx.escortOn || !Sfx.ready) return;
-            if (gm.dungeon.mode != DungeonInstance.DungeonModes.COMBAT) return;
+            if (gm.dungeon.mode != DungeonInstance.DungeonModes.Combat) return;
             CombatController cc = gm.dungeon.combatController;
             CharacterInstance ally = null;
             NpcInstance near = null;
@@ -315,7 +315,7 @@ namespace GeoMythicaAccess
                     stepC = c; stepR = r;
                     // A move of more than 6 units that changes tile counts as a jump, not a step.
                     if (distMoved > 6f) { stepJumps++; return; } //  zone transition
-                    if (!Sfx.stepsOn || d.mode != DungeonInstance.DungeonModes.WALK || gm.fader.IsFaded() || TopMenu() != null) return;
+                    if (!Sfx.stepsOn || d.mode != DungeonInstance.DungeonModes.Walk || gm.fader.IsFaded() || TopMenu() != null) return;
                     if (now - stepT < 0.085f) return; //  cap for held-diagonal sideways jumps
                     stepT = now;
                     string spr = SpriteAt(d.map.tileSprites, c, r);
@@ -333,7 +333,7 @@ namespace GeoMythicaAccess
                     // Only a move to a neighbouring tile is a step. Diagonal moves and teleports
                     // count as jumps.
                     if (manhattan != 1) { stepJumps++; return; }
-                    if (!Sfx.stepsOn || m.mode != WorldMapInstance.WorldMapModes.WALK || gm.gameData.vehicleState == GameData.VehicleStates.DRIVING || gm.fader.IsFaded() || TopMenu() != null) return;
+                    if (!Sfx.stepsOn || m.mode != WorldMapInstance.WorldMapModes.Walk || gm.gameData.vehicleState == GameData.VehicleStates.DRIVING || gm.fader.IsFaded() || TopMenu() != null) return;
                     if (now - stepT < 0.085f) return;
                     stepT = now;
                     string spr = SpriteAt(m.def.tileSprites, c, r);
@@ -418,7 +418,7 @@ namespace GeoMythicaAccess
             foreach (DungeonMap.Hotspot h in d.map.hotspots)
             {
                 if (!h.confirmRequired) continue;
-                if (h.directionRequired != Direction.NONE && h.directionRequired != dir) continue;
+                if (h.directionRequired != Direction.None && h.directionRequired != dir) continue;
                 if (!h.rect.Contains(pc) && !h.rect.Contains(pp)) continue;
                 best = h;
                 break;
@@ -469,8 +469,8 @@ namespace GeoMythicaAccess
             List<Direction> dirs = new List<Direction>();
             // An axis counts only with the stick at 0.35 or more and the velocity on the same
             // sign. A zero velocity on that axis never matches.
-            if (Math.Abs(h) >= 0.35f && Math.Sign(p.velocity.x) == Math.Sign(h)) dirs.Add(h > 0 ? Direction.EAST : Direction.WEST);
-            if (Math.Abs(v) >= 0.35f && Math.Sign(p.velocity.y) == Math.Sign(v)) dirs.Add(v > 0 ? Direction.NORTH : Direction.SOUTH);
+            if (Math.Abs(h) >= 0.35f && Math.Sign(p.velocity.x) == Math.Sign(h)) dirs.Add(h > 0 ? Direction.East : Direction.West);
+            if (Math.Abs(v) >= 0.35f && Math.Sign(p.velocity.y) == Math.Sign(v)) dirs.Add(v > 0 ? Direction.North : Direction.South);
             if (dirs.Count == 0) return;
 
             int w = p.GetColliderWidth(), hh = p.GetColliderHeight();
@@ -483,13 +483,13 @@ namespace GeoMythicaAccess
                 {
                     // Three probes sit 2 units past the collider edge: the centre and both sides,
                     // each inset by 3.
-                    case Direction.EAST:  probes = new Vector2[] { new Vector2(x + hw + 2f, y), new Vector2(x + hw + 2f, y + hhh - 3f), new Vector2(x + hw + 2f, y - hhh + 3f) }; break;
-                    case Direction.WEST:  probes = new Vector2[] { new Vector2(x - hw - 2f, y), new Vector2(x - hw - 2f, y + hhh - 3f), new Vector2(x - hw - 2f, y - hhh + 3f) }; break;
-                    case Direction.NORTH: probes = new Vector2[] { new Vector2(x, y + hhh + 2f), new Vector2(x - hw + 3f, y + hhh + 2f), new Vector2(x + hw - 3f, y + hhh + 2f) }; break;
+                    case Direction.East:  probes = new Vector2[] { new Vector2(x + hw + 2f, y), new Vector2(x + hw + 2f, y + hhh - 3f), new Vector2(x + hw + 2f, y - hhh + 3f) }; break;
+                    case Direction.West:  probes = new Vector2[] { new Vector2(x - hw - 2f, y), new Vector2(x - hw - 2f, y + hhh - 3f), new Vector2(x - hw - 2f, y - hhh + 3f) }; break;
+                    case Direction.North: probes = new Vector2[] { new Vector2(x, y + hhh + 2f), new Vector2(x - hw + 3f, y + hhh + 2f), new Vector2(x + hw - 3f, y + hhh + 2f) }; break;
                     default:              probes = new Vector2[] { new Vector2(x, y - hhh - 2f), new Vector2(x - hw + 3f, y - hhh - 2f), new Vector2(x + hw - 3f, y - hhh - 2f) }; break;
                 }
                 float pan = 0f;
-                if (dir == Direction.EAST) pan = 0.6f; else if (dir == Direction.WEST) pan = -0.6f;
+                if (dir == Direction.East) pan = 0.6f; else if (dir == Direction.West) pan = -0.6f;
 
                 NpcInstance bestNpc = null;
                 float bestNpcD = float.MaxValue;
@@ -516,7 +516,7 @@ namespace GeoMythicaAccess
                 // all directions.
                 if (bestNpc != null)
                 {
-                    bool monster = bestNpc.def.category == NpcLibrary.NpcCategory.Monster;
+                    bool monster = bestNpc.def.category == NpcLibrary.NpcCategory.Enemy;
                     RegisterBump((monster ? "Enemy " : "") + bestNpc.def.name, "npc " + bestNpc.def.name + bestNpc.pos, "person", pan,
                         " npc tile " + TileCol(bestNpc.pos.x) + "," + TileRow(bestNpc.pos.y) + " dir " + dir);
                     return;
@@ -552,7 +552,7 @@ namespace GeoMythicaAccess
                 if (gm == null || gm.gameData == null || !Sfx.ready) return;
                 // The tile is recorded only when a move can start this frame. The postfix then
                 // compares against it.
-                if (__instance.moveTimer <= 0f && __instance.mode == WorldMapInstance.WorldMapModes.WALK)
+                if (__instance.moveTimer <= 0f && __instance.mode == WorldMapInstance.WorldMapModes.Walk)
                 {
                     wPreC = gm.gameData.currentWorldMapTileX;
                     wPreR = gm.gameData.currentWorldMapTileY;
@@ -581,10 +581,10 @@ namespace GeoMythicaAccess
                 int dc = 0, dr = 0;
                 // The facing direction must agree with the stick sign. SOUTH is one row down (+1)
                 // and NORTH one row up (-1).
-                if (d == Direction.WEST && h < 0) dc = -1;
-                else if (d == Direction.EAST && h > 0) dc = 1;
-                else if (d == Direction.SOUTH && v < 0) dr = 1;
-                else if (d == Direction.NORTH && v > 0) dr = -1;
+                if (d == Direction.West && h < 0) dc = -1;
+                else if (d == Direction.East && h > 0) dc = 1;
+                else if (d == Direction.South && v < 0) dr = 1;
+                else if (d == Direction.North && v > 0) dr = -1;
                 else return;
 
                 int tc = wPreC + dc, tr = wPreR + dr;

@@ -107,10 +107,10 @@ namespace GeoMythicaAccess
                     // This is the tile just outside the covered block on the side the player
                     // stands to face the required direction. For Up, that is the row below (or1 +
                     // 1), because row numbers grow as y falls.
-                    bool onEntry = h.directionRequired == Direction.Up && tr == or1 + 1 && tc >= oc0 && tc <= oc1
-                        || h.directionRequired == Direction.Down && tr == or0 - 1 && tc >= oc0 && tc <= oc1
-                        || h.directionRequired == Direction.Left && tc == oc1 + 1 && tr >= or0 && tr <= or1
-                        || h.directionRequired == Direction.Right && tc == oc0 - 1 && tr >= or0 && tr <= or1;
+                    bool onEntry = h.directionRequired == Direction.North && tr == or1 + 1 && tc >= oc0 && tc <= oc1
+                        || h.directionRequired == Direction.South && tr == or0 - 1 && tc >= oc0 && tc <= oc1
+                        || h.directionRequired == Direction.West && tc == oc1 + 1 && tr >= or0 && tr <= or1
+                        || h.directionRequired == Direction.East && tc == oc0 - 1 && tr >= or0 && tr <= or1;
                     // The entry bonus of 1000000 outranks any overlap, which is at most 16 × 16 =
                     // 256. The key tc * 1000 + tr stays unique only while row indices stay between
                     // -1 and 999.

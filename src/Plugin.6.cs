@@ -538,7 +538,7 @@ namespace GeoMythicaAccess
                     case "ccrealtime":
                         if (gm.dungeon != null && gm.dungeon.combatController != null)
                         {
-                            gm.dungeon.combatController.state = CombatController.States.Default;
+                            gm.dungeon.combatController.state = CombatController.States.None;
                             gm.dungeon.combatController.menuState = CombatController.MenuStates.Start;
                             gm.dungeon.combatController.clockRunning = true;
                             Log("TEST DRIVER: back to real time");

@@ -26,7 +26,7 @@ namespace GeoMythicaAccess
             /// </summary>
             public int c0, r0, c1, r1; // tile rect (1x1, or 2x2 for big enemies)
             public bool solid;     // blocks movement (people, chests, interactables)
-            public Direction face = Direction.NONE; // exits: which wall they're in
+            public Direction face = Direction.None; // exits: which wall they're in
         }
 
         // ---------- dungeon auto-travel ----------

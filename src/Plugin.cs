@@ -293,7 +293,7 @@ namespace GeoMythicaAccess
             WorldMapInstance w = gm.worldMap;
             if (w != null)
             {
-                if (w.mode == WorldMapInstance.WorldMapModes.Talk)
+                if (w.mode == WorldMapInstance.WorldMapModes.TalkingToNpc)
                 {
                     int ti = w.talkMessageIndex;
                     // Each dialogue line is read once, when the index changes. Leaving talk mode
@@ -326,7 +326,7 @@ namespace GeoMythicaAccess
             {
                 // With no dungeon, state resets so the next dungeon's first mode change is
                 // announced again.
-                lastPostIdx = -1; lastCombatKey = string.Empty; lastMode = DungeonInstance.DungeonModes.None;
+                lastPostIdx = -1; lastCombatKey = string.Empty; lastMode = DungeonInstance.DungeonModes.Walk;
                 return;
             }
             // The enemy count waits one second after "Combat" so the two do not overlap. Zero
@@ -630,7 +630,7 @@ namespace GeoMythicaAccess
                     // Party members are read by number only outside menus and combat, and only in
                     // dungeon mode None. vk - 0x31 gives index 0 to 2.
                     if (gm == null || gm.gameData == null || TopMenu() != null || InCombat()) break;
-                    if (gm.dungeon != null && gm.dungeon.mode != DungeonInstance.DungeonModes.None) break;
+                    if (gm.dungeon != null && gm.dungeon.mode != DungeonInstance.DungeonModes.Walk) break;
                     if (gm.dungeon != null && gm.dungeon.combatController != null && gm.dungeon.combatController.active) break;
                     DoParty(vk - 0x31);
                     break;
