@@ -13,6 +13,12 @@ namespace GeoMythicaAccess
     {
         // ----- Sound effects -----
 
+        // Enemy HPs before the player's action, and the enemies whose defeat has sounded.
+        private static readonly Dictionary<NpcInstance, int> hitSnap = new Dictionary<NpcInstance, int>();
+        private static readonly HashSet<NpcInstance> downPlayed = new HashSet<NpcInstance>();
+        private static bool hitIsAttack;
+        private static int hitLogs;
+
         // Something was hit. Of all the enemies snapshotted before the action,
         // the one whose health dropped the most is the one that was struck.
         public static void ExecPost(ActorInstance actor, Spell.ExecuteResults __result)

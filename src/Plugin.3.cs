@@ -180,6 +180,10 @@ namespace GeoMythicaAccess
             return a != null && a.hp > 0 && a.combatState != ActorInstance.CombatStates.Hidden;
         }
 
+        // Our own auto-picked target, kept for the player who had it.
+        private static ActorInstance autoTarget;
+        private static CharacterInstance autoTargetPlayer;
+
         // The explicit target: fightTarget, else the in-progress spell's target,
         // else our own auto-picked target. The nearest enemy only when allowNearest.
         private static ActorInstance ResolveTarget(CharacterInstance p, bool allowNearest,
@@ -532,6 +536,40 @@ namespace GeoMythicaAccess
 
         // Update-check flow: on launch start a11y_update_check.exe silently, at the
         // title screen ask Yes/No by voice, on Yes close the game for the updater.
+
+        public const string VERSION = "0.2.1";
+        private const uint CREATE_BREAKAWAY_FROM_JOB = 0x01000000;
+        private static int updPhase;
+        private static float updAt, updBlockUntil, updLastKbd, updLastMove, updCloseAt;
+        // 0 is Yes, 1 is No.
+        private static int updChoice;
+        private static Dictionary<string, string> updOffer;
+        private static readonly Dictionary<int, bool> updKeys = new Dictionary<int, bool>();
+        // The arrows, Enter, Space, Z, Y, N and Escape.
+        private static readonly int[] UpdVks = { 37, 38, 39, 40, 13, 32, 90, 89, 78, 27 };
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct STARTUPINFO
+        {
+            public int cb;
+            public string lpReserved, lpDesktop, lpTitle;
+            public int dwX, dwY, dwXSize, dwYSize, dwXCountChars, dwYCountChars, dwFillAttribute, dwFlags;
+            public short wShowWindow, cbReserved2;
+            public IntPtr lpReserved2, hStdInput, hStdOutput, hStdError;
+        }
+        [StructLayout(LayoutKind.Sequential)]
+        private struct PROCESS_INFORMATION
+        {
+            public IntPtr hProcess, hThread;
+            public int dwProcessId, dwThreadId;
+        }
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern bool CreateProcessW(string lpApplicationName, StringBuilder lpCommandLine, IntPtr lpProcessAttributes, IntPtr lpThreadAttributes,
+            bool bInheritHandles, uint dwCreationFlags, IntPtr lpEnvironment, string lpCurrentDirectory, ref STARTUPINFO lpStartupInfo, out PROCESS_INFORMATION lpProcessInformation);
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool CloseHandle(IntPtr handle);
+        [DllImport("user32.dll")]
+        private static extern bool AllowSetForegroundWindow(int processId);
 
         private static bool UpdAsking
         {

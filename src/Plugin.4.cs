@@ -111,6 +111,12 @@ namespace GeoMythicaAccess
             catch { return true; }
         }
 
+        // ---- Protect ally warning
+        private static bool escortAnnounced;
+        private static ActorInstance escortHpAlly;
+        private static int escortHpLast = -1;
+        private static float escortNext, escortAlarmNext;
+
         private void EscortTick(CharacterInstance p, float now)
         {
             if (!Sfx.escortOn || !Sfx.ready) return;

@@ -13,6 +13,10 @@ namespace GeoMythicaAccess
     // Geo Mythica access mod.
     public partial class Plugin : BaseUnityPlugin
     {
+        // The Trash Talk buff the driver applied, watched until it ends.
+        private static BuffInstance ttWatch;
+        private static float ttWatchStart;
+
         // Test driver: drives the game's own menus through their own key
         // handlers, inside the real game. Commands come one per line from a
         // file next to the mod (autotest.txt), which is renamed when done.
@@ -389,7 +393,12 @@ namespace GeoMythicaAccess
                                 driverWait = 0.5f;
                                 driverExploreWait += 0.5f;
                             }
-                            else Log("TEST DRIVER explore ready after " + driverExploreWait + " s");
+                            else
+                            {
+                                Log("TEST DRIVER explore ready after " + driverExploreWait + " s");
+                                // The wait starts again from zero for the next waitexplore.
+                                driverExploreWait = 0f;
+                            }
                             break;
                         }
                     case "axis":

@@ -60,6 +60,8 @@ namespace GeoMythicaAccess
             public string exitLabel;       // "north door", "down stairs"
             public string kind;            // "door", "stairs"
             public List<KeyValuePair<IfCommand, bool>> exitPath;
+            public string exitKind;        // "D" dungeon, "W" world map
+            public string exitTo;          // the path the exit leads to
             public bool bed;               // show the rest-at hint, once per level
         }
 
@@ -72,6 +74,18 @@ namespace GeoMythicaAccess
             public static float stepVol = 0.5f;
             public static float bumpVol = 0.9f;
             public static float beaconVol = 0.45f;
+            public static bool hitOn = true;
+            public static float hitVol = 0.7f;
+            public static bool escortOn = true;
+            public static float escortVol = 0.6f;
+            public static float escortRange = 5f; // tiles
+            public static int escortPlayed;
+            public static bool combatWalkOn = true, tWalkOn = false, combatWalkChain = true;
+            // Easier fights: enemy speed and damage taken are multiplied, enemy attack gaps and
+            // the Trash Talk buff are lengthened by these factors.
+            public static bool easyOn = false;
+            public static float easySpeed = 0.6f, easyDamage = 0.5f, easyAttack = 2f, easyTaunt = 2f;
+            public static bool allyRetreat = true, speakSkills = true;
             static Dictionary<string, AudioClip> clips = new Dictionary<string, AudioClip>();
             public static bool ready;
             public static int beaconsPlayed;
@@ -199,6 +213,12 @@ namespace GeoMythicaAccess
                 // the result is clamped to 0..1.
                 return float.TryParse(v.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out f) ? Mathf.Clamp01(f) : def;
             }
+            // A factor read the same way, clamped to the range the settings menu steps through.
+            static float Factor(string v, float def, float lo, float hi)
+            {
+                float f;
+                return float.TryParse(v.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out f) ? Mathf.Clamp(f, lo, hi) : def;
+            }
             // plain key=value: comment lines start with #; missing file or bad lines keep defaults
             static void LoadCfg()
             {
@@ -229,6 +249,20 @@ namespace GeoMythicaAccess
                         else if (key == "beacon_volume") beaconVol = Vol(val, beaconVol);
                         else if (key == "speak_targets") speakTargets = Flag(val);
                         else if (key == "beacon_nearest_if_no_target") beaconNearest = Flag(val);
+                        else if (key == "hit_sounds") hitOn = Flag(val);
+                        else if (key == "hit_volume") hitVol = Vol(val, hitVol);
+                        else if (key == "protect_ally_warning") escortOn = Flag(val);
+                        else if (key == "protect_warning_volume") escortVol = Vol(val, escortVol);
+                        else if (key == "t_walks_to_target") tWalkOn = Flag(val);
+                        else if (key == "combat_auto_walk") combatWalkOn = Flag(val);
+                        else if (key == "walk_to_next_enemy") combatWalkChain = Flag(val);
+                        else if (key == "skill_speech") speakSkills = Flag(val);
+                        else if (key == "easier_fights") easyOn = Flag(val);
+                        else if (key == "ally_retreat") allyRetreat = Flag(val);
+                        else if (key == "easy_enemy_speed") easySpeed = Factor(val, easySpeed, 0.2f, 1f);
+                        else if (key == "easy_damage_taken") easyDamage = Vol(val, easyDamage);
+                        else if (key == "easy_attack_slower") easyAttack = Factor(val, easyAttack, 1f, 4f);
+                        else if (key == "easy_trash_talk_length") easyTaunt = Factor(val, easyTaunt, 1f, 5f);
                     }
                 }
                 catch (Exception e) { Log("SFX cfg read error " + e.Message); }
@@ -252,7 +286,22 @@ namespace GeoMythicaAccess
                         "target_beacon=" + (beaconOn ? "on" : "off") + "\r\n" +
                         "beacon_volume=" + beaconVol.ToString("0.00", c) + "\r\n" +
                         "speak_targets=" + (speakTargets ? "on" : "off") + "\r\n" +
-                        "beacon_nearest_if_no_target=" + (beaconNearest ? "on" : "off") + "\r\n");
+                        "beacon_nearest_if_no_target=" + (beaconNearest ? "on" : "off") + "\r\n" +
+                        "hit_sounds=" + (hitOn ? "on" : "off") + "\r\n" +
+                        "hit_volume=" + hitVol.ToString("0.00", c) + "\r\n" +
+                        "protect_ally_warning=" + (escortOn ? "on" : "off") + "\r\n" +
+                        "protect_warning_volume=" + escortVol.ToString("0.00", c) + "\r\n" +
+                        "t_walks_to_target=" + (tWalkOn ? "on" : "off") + "\r\n" +
+                        "combat_auto_walk=" + (combatWalkOn ? "on" : "off") + "\r\n" +
+                        "walk_to_next_enemy=" + (combatWalkChain ? "on" : "off") + "\r\n" +
+                        "skill_speech=" + (speakSkills ? "on" : "off") + "\r\n" +
+                        "# Easier fights: enemy speed and damage taken are multiplied, enemy attack gaps and Trash Talk are lengthened by these.\r\n" +
+                        "easier_fights=" + (easyOn ? "on" : "off") + "\r\n" +
+                        "ally_retreat=" + (allyRetreat ? "on" : "off") + "\r\n" +
+                        "easy_enemy_speed=" + easySpeed.ToString("0.00", c) + "\r\n" +
+                        "easy_damage_taken=" + easyDamage.ToString("0.00", c) + "\r\n" +
+                        "easy_attack_slower=" + easyAttack.ToString("0.00", c) + "\r\n" +
+                        "easy_trash_talk_length=" + easyTaunt.ToString("0.00", c) + "\r\n");
                 }
                 catch (Exception e) { Log("SFX cfg write error " + e.Message); }
             }

@@ -71,7 +71,8 @@ namespace GeoMythicaAccess
         private const int VK_HOME = 0x24;
         private Dictionary<int, bool> keyDown = new Dictionary<int, bool>();
         private HashSet<int> hotEdge = new HashSet<int>();
-        private static readonly int[] hotVks = { 0xDB, 0xDD, 0xE2, 0xDE, VK_PRIOR, VK_NEXT, VK_END, VK_HOME, 'M', 'C', 'P' };
+        private static readonly int[] hotVks = { 0xDB, 0xDD, 0xE2, 0xDE, VK_PRIOR, VK_NEXT, VK_END, VK_HOME, 'M', 'C', 'P',
+            'G', 'Q', 'R', 'H', 'T', 'B', 'A', 'E', 'Y', '1', '2', '3', 0x75, 0x76, 0x77, 0x78 }; // F6 to F9
         private HashSet<KeyCode> gameKeys = new HashSet<KeyCode>();
         private float gameKeysTime = -100f;
 
@@ -96,7 +97,7 @@ namespace GeoMythicaAccess
         private Dictionary<int, float> candTime = new Dictionary<int, float>();
 
         // ---- Auto walking
-        private static Walk walk = new Walk();
+        private static Walk walk;
         private static volatile bool virtActive;
         private static float virtH;
         private static float virtV;
@@ -284,6 +285,7 @@ namespace GeoMythicaAccess
             // The driver is loaded even in safe mode, and its failure is logged without stopping
             // startup.
             try { LoadDriver(); } catch (Exception e) { LogOnce("driver load", e.ToString()); }
+            if (pluginDir != null) UpdInit();
         }
 
         /// <summary>
@@ -394,9 +396,11 @@ namespace GeoMythicaAccess
                         // never patched twice through subclasses.
                         MethodInfo m = t.GetMethod(k, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly);
                         // Only parameterless overloads are hooked, because MenuKeyPost takes no
-                        // game arguments.
+                        // game arguments. MenuKeyPre takes the keys away from the game while the
+                        // settings menu or the update question is open.
                         if (m == null || m.GetParameters().Length != 0) continue;
-                        harmony.Patch(m, null, new HarmonyMethod(typeof(Plugin).GetMethod("MenuKeyPost", BindingFlags.Static | BindingFlags.Public)));
+                        harmony.Patch(m, new HarmonyMethod(typeof(Plugin).GetMethod("MenuKeyPre", BindingFlags.Static | BindingFlags.Public)),
+                            new HarmonyMethod(typeof(Plugin).GetMethod("MenuKeyPost", BindingFlags.Static | BindingFlags.Public)));
                         mp++;
                     }
                     catch (Exception e) { LogOnce("menu " + t.Name + k, e.Message); }
@@ -417,6 +421,32 @@ namespace GeoMythicaAccess
                 }
             }
             catch (Exception e) { LogOnce("axis patch", e.ToString()); }
+            try
+            {
+                // Buttons read as not pressed while the settings menu blocks game input.
+                HarmonyMethod bp = new HarmonyMethod(typeof(Plugin).GetMethod("ButtonPost", BindingFlags.Static | BindingFlags.Public));
+                foreach (string b in new[] { "GetButton", "GetButtonDown" })
+                {
+                    MethodInfo gb = typeof(Rewired.Player).GetMethod(b, new Type[] { typeof(string) });
+                    if (gb == null) Log("Rewired.Player." + b + "(string) not found");
+                    else { harmony.Patch(gb, null, bp); Log("patched Rewired.Player." + b + " (postfix)"); }
+                }
+            }
+            catch (Exception e) { LogOnce("button patch", e.ToString()); }
+            try
+            {
+                // Hit and swing sounds: enemy HPs are taken before the player's action and
+                // compared after it.
+                MethodInfo ex = AccessTools.Method(typeof(Spell), "Execute", new Type[] { typeof(ActorInstance) });
+                if (ex == null) Log("Spell.Execute not found");
+                else
+                {
+                    harmony.Patch(ex, new HarmonyMethod(typeof(Plugin).GetMethod("ExecPre", BindingFlags.Static | BindingFlags.Public)),
+                        new HarmonyMethod(typeof(Plugin).GetMethod("ExecPost", BindingFlags.Static | BindingFlags.Public)));
+                    Log("patched Spell.Execute (hits)");
+                }
+            }
+            catch (Exception e) { LogOnce("hit patch", e.ToString()); }
             try
             {
                 MethodInfo tc = typeof(IMovable).GetMethod("PreventTileCollision");
@@ -540,11 +570,24 @@ namespace GeoMythicaAccess
             catch (Exception e) { LogOnce("TitlePost", e.ToString()); }
         }
 
+        // Keys of every area entered this session.
+        private static readonly HashSet<string> visitedAreas = new HashSet<string>();
+
+        /// <summary>
+        /// ", visited" for an exit to an area entered before: kind "D" for a dungeon, "W" for a
+        /// world map, matching the keys AnnounceArea gets.
+        /// </summary>
+        static string VisitedMark(string kind, string path)
+        {
+            return kind != null && visitedAreas.Contains(kind + ":" + path) ? ", visited" : string.Empty;
+        }
+
         /// <summary>
         /// Speaks the area name unless the same area was announced last.
         /// </summary>
         static void AnnounceArea(string key, string name, string src)
         {
+            visitedAreas.Add(key);
             // Dungeon keys start with "D:" and world map keys with "W:", so a dungeon and world
             // map sharing a path stay distinct.
             if (key == lastAreaKey) { Log("area unchanged (" + key + ")"); return; }

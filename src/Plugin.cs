@@ -287,6 +287,12 @@ namespace GeoMythicaAccess
             catch { return false; }
         }
 
+        // The enemy count after "Combat" is due at combatHintAt; the key hint goes with the
+        // first three counts only.
+        private float combatHintAt;
+        private int combatHintsLeft = 3;
+        private bool tutWasOn;
+
         void PollWorld()
         {
             if (gm == null) return;

@@ -7,6 +7,42 @@ namespace GeoMythicaAccess;
 
 public partial class Plugin
 {
+        // ---- F1 settings menu
+        private static bool setOpen, setReleaseWait;
+        private static List<SetItem> setItems;
+        private static int setIdx;
+        private static readonly Dictionary<int, bool> setDown = new Dictionary<int, bool>();
+        // F1, Escape, the arrows, Enter and Space.
+        private static readonly int[] setVks = { 112, 27, 37, 38, 39, 40, 13, 32 };
+        private static float setPrevScale = 1f;
+
+        private class SetItem {
+            public string name;
+            public Func<string> get;   // the value as spoken
+            public Action<int> change; // -1 steps down, 1 steps up
+        }
+
+        // ---- Combat walk: steers the player to the target through the move axes
+        private class CWalk {
+            public ActorInstance target;
+            public CharacterInstance player;
+            public List<Vector2Int> path;
+            public int idx, stuck;
+            public float startT, lastMoveT, lastPlan, sideUntil;
+            public Vector2 lastPos, side;
+            public Vector2Int planTo;
+            public bool sideStep;
+            public HashSet<int> ignoreKeys = new HashSet<int>();
+        }
+        private static CWalk cwalk;
+        private static float cwH, cwV;
+
+        // ---- Ally retreat
+        private static readonly Dictionary<CharacterInstance, float> retreatStarted = new Dictionary<CharacterInstance, float>();
+        private static readonly Dictionary<CharacterInstance, float> retreatNext = new Dictionary<CharacterInstance, float>();
+        private static float retreatTickNext;
+        private static int retreatLogs;
+
         /// <summary>
         /// Runs once per frame while a combat walk is active and only sets cwH and cwV, each to -1,
         /// 0 or 1. Any failure below ends in StopCWalk, so a broken walk never keeps steering.
@@ -410,9 +446,12 @@ public partial class Plugin
             try {
                 // Cleared first so an early return leaves no snapshot from an earlier spell.
                 hitSnap.Clear();
-                if (!Sfx.hitOn || actor == null || gm == null || gm.dungeon == null || actor != gm.dungeon.GetPlayerCharacter()) return;
+                if (actor == null || gm == null || gm.dungeon == null || actor != gm.dungeon.GetPlayerCharacter()) return;
                 var pc = actor as CharacterInstance;
                 hitIsAttack = pc != null && __instance != null && (__instance.name == pc.def.manualAttackName || __instance.name == pc.def.basicAttackName);
+                // Skill speech names what the player uses; plain attacks are not named.
+                if (Sfx.speakSkills && !hitIsAttack && __instance != null) Speak(__instance.name, true, "skill");
+                if (!Sfx.hitOn) return;
                 foreach (NpcInstance wn in gm.dungeon.combatController.npcs)
                     if (wn != null) hitSnap[wn] = wn.hp;
             } catch { }
