@@ -447,6 +447,13 @@ namespace GeoMythicaAccess
                 }
             }
             catch (Exception e) { LogOnce("hit patch", e.ToString()); }
+            P(typeof(CombatController), "OnActorDefeated", "KillPost");
+            // Easier fights.
+            P(typeof(NpcInstance), "GetMoveSpeed", "EasySpeedPost");
+            P(typeof(NpcInstance), "GetAttackInterval", "EasyAttackPost");
+            P(typeof(Spell), "GetBuff", "EasyTauntPost");
+            try { harmony.Patch(AccessTools.Method(typeof(ActorInstance), "TakeDamage"), new HarmonyMethod(typeof(Plugin).GetMethod("EasyDamagePre", BindingFlags.Static | BindingFlags.Public))); Log("patched ActorInstance.TakeDamage (easier fights)"); }
+            catch (Exception e) { LogOnce("damage patch", e.ToString()); }
             try
             {
                 MethodInfo tc = typeof(IMovable).GetMethod("PreventTileCollision");

@@ -441,6 +441,25 @@ public partial class Plugin
             return nearest;
         }
 
+        // Easier fights: each patch scales one value the game computes, and only while easyOn.
+        // Enemies walk at easySpeed times their speed.
+        public static void EasySpeedPost(NpcInstance __instance, ref float __result) {
+            try { if (Sfx.easyOn && __instance.def.category == NpcLibrary.NpcCategory.Enemy) __result *= Sfx.easySpeed; } catch { }
+        }
+
+        // The party takes easyDamage times the damage, rounded.
+        public static void EasyDamagePre(ActorInstance __instance, ref int damage) {
+            if (Sfx.easyOn && __instance is CharacterInstance) damage = Mathf.RoundToInt(damage * Sfx.easyDamage);
+        }
+
+        // Enemies wait easyAttack times as long between attacks.
+        public static void EasyAttackPost(ref float __result) { if (Sfx.easyOn) __result *= Sfx.easyAttack; }
+
+        // The Trash Talk buff lasts easyTaunt times as many ticks.
+        public static void EasyTauntPost(BuffLibrary.Definition __result) {
+            if (Sfx.easyOn && __result != null && __result.id == "TrashTalk") __result.tickCount = Mathf.RoundToInt(__result.tickCount * Sfx.easyTaunt);
+        }
+
         // Spell.Execute prefix: snapshot enemy HPs so the postfix can tell whom the player's action hit
         public static void ExecPre(Spell __instance, ActorInstance actor) {
             try {
