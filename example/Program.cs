@@ -183,7 +183,7 @@ namespace GeoMythicaAccess.Example
             else if (d.mode == DungeonInstance.DungeonModes.Combat) CombatFrame(d, cc, pc);
         }
 
-        // The hero walks 80 pixels a second, unless the step would collide.
+        // The hero walks 80 pixels a second; a step that would collide creeps up to the contact instead.
         static void Move(DungeonInstance d, CharacterInstance pc, float h, float v)
         {
             if (h == 0f && v == 0f) return;
@@ -191,6 +191,11 @@ namespace GeoMythicaAccess.Example
             float s = 80f * Dt * Time.timeScale;
             pc.velocity = new Vector2(h * s, v * s);
             if (!pc.PreventTileCollision(d) && !pc.PreventNpcCollision(d)) pc.pos = new Vector2(pc.pos.x + pc.velocity.x, pc.pos.y + pc.velocity.y);
+            else
+            {
+                pc.velocity = new Vector2(Math.Sign(h), Math.Sign(v));
+                for (int i = 0; i < s && !pc.PreventTileCollision(d) && !pc.PreventNpcCollision(d); i++) pc.pos = new Vector2(pc.pos.x + pc.velocity.x, pc.pos.y + pc.velocity.y);
+            }
             pc.velocity = Vector2.zero;
         }
 
@@ -267,13 +272,13 @@ namespace GeoMythicaAccess.Example
             pc.ApplyBuff(new BuffInstance(Gm, pc.GetCurrentState(), pc, tt) { def = tt.GetBuff(pc) });
         }
 
-        // The hero hits the chosen or nearest enemy in reach; a defeated enemy is reported, and the last ends the fight.
+        // The hero hits the chosen or nearest enemy within two tiles; a defeated enemy is reported, and the last ends the fight.
         static void Attack(CombatController cc, CharacterInstance pc, string spell)
         {
             NpcInstance t = pc.fightTarget as NpcInstance;
             foreach (NpcInstance n in cc.npcs)
                 if (n.hp > 0 && (t == null || t.hp <= 0 || Vector2.Distance(n.pos, pc.pos) < Vector2.Distance(t.pos, pc.pos))) t = n;
-            pc.target = t != null && Vector2.Distance(t.pos, pc.pos) <= 24f ? t : null;
+            pc.target = t != null && Vector2.Distance(t.pos, pc.pos) <= 32f ? t : null;
             SpellLibrary.Lib[spell].Execute(pc);
             bool any = false;
             foreach (NpcInstance n in cc.npcs)
@@ -338,6 +343,7 @@ namespace GeoMythicaAccess.Example
             world.locations.Add(new WorldMap.Location { name = "Old cellar", dungeonPath = "cellar", tileX = 2, tileY = 2, isDoor = true });
             world.locations.Add(new WorldMap.Location { name = "Hill town", tileX = 8, tileY = 8 });
             WorldMap.Lib["world"] = world;
+            Resources.assets["Levels/world"] = new TextAsset { text = "<level displayName=\"Green valley\">" };
 
             InventoryLibrary.Lib["Potion"] = new InventoryLibrary.Definition { typeName = "CONSUMABLE", description = "Restores 20 HP.", prices = { { "USD", 5m } } };
             InventoryLibrary.Lib["Stick"] = new InventoryLibrary.Definition { typeName = "WEAPON", description = "A sturdy stick.", prices = { { "USD", 8m } } };
@@ -355,7 +361,7 @@ namespace GeoMythicaAccess.Example
                 gd.party[i] = new CharacterInstance
                 {
                     def = new CharacterLibrary.Definition { name = names[i], displayName = names[i], basicAttackName = "Attack", manualAttackName = "Attack" },
-                    hp = 30 - i * 4, maxHp = 30 - i * 4, level = 2, mp = 5, maxMp = 8, skills = { "TrashTalk" },
+                    hp = 30 - i * 4, maxHp = 30 - i * 4, level = 2, mp = 5, maxMp = 8, skills = { "TrashTalk" }, autocast = SpellLibrary.Lib["Attack"],
                 };
             gd.currencies.Add(new GameData.CurrencySlot { name = "USD", amount = 25m });
             gd.currencies.Add(new GameData.CurrencySlot { name = "GEM", amount = 3m });
@@ -369,7 +375,7 @@ namespace GeoMythicaAccess.Example
         // The cellar's people, chest and enemies.
         static void Populate(DungeonInstance d)
         {
-            var man = new NpcInstance { def = new NpcLibrary.Definition { name = "Old man" }, pos = Tile(3, 2), hp = 1, maxHp = 1 };
+            var man = new NpcInstance { def = new NpcLibrary.Definition { name = "Old man" }, pos = Tile(2, 8), hp = 1, maxHp = 1 };
             man.mapDef = new DungeonMap.Npc { script = new Script { commands = { new MessageCommand { text = "The key to the door is in the chest." } } } };
             d.npcInstances.Add(man);
             d.chestInstances.Add(new DungeonInstance.ChestInstance { mapDef = new DungeonMap.Chest { tileX = 9, tileY = -2, item = "Old key" } });
