@@ -639,11 +639,12 @@ namespace GeoMythicaAccess
             catch (Exception e) { LogOnce("StartWorldMapPost", e.ToString()); }
         }
 
-        public static void MenuKeyPost(MenuModel __instance, MethodBase __originalMethod)
+        public static void MenuKeyPost(MenuModel __instance, MethodBase __originalMethod, bool __runOriginal)
         {
             try
             {
-                if (safeMode) return;
+                // A key that MenuKeyPre took from the menu changed nothing to read.
+                if (safeMode || !__runOriginal) return;
                 // Only records which menu received the key; the menu's new state is read and
                 // spoken later, once the key handler has finished.
                 pendingMenu = __instance;
