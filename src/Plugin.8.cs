@@ -82,8 +82,9 @@ namespace GeoMythicaAccess
         private int navIdx = -1;
         private int navCat;
         public const string HelpText = "Geo Mythica Access run 2e. In a fight: T says your target with direction, distance and health. Y lists all enemies, nearest first. B turns the target beacon sound on or off. Page Down and Page Up: next or previous nearby thing, with direction and distance. Shift Page Down and Shift Page Up: change category: all, exits, people, chests, enemies, interactables. Home: directions to the selected thing. Shift Home: walk there automatically; any key stops it. End: list this category. C: coordinates. M: map name. Shift M: money. 1, 2, 3: party member status. G: party health. Q: quests. P: where am I. R: repeat last speech. H: this help. F6: footsteps on or off. F7 and F8: sound volume down and up. F9: naming bumped objects on or off.";
-        private static readonly string[] CatKeys    = { "wall", "door", "exit", "merchant", "person", "buildable", "chest", "enemy", "obj" };
-        private static readonly string[] CatNames   = { "all", "exits", "exits", "people", "people", "people", "chests", "enemies", "interactables" };
+        // CatKeys are the categories the scans give (Ent.cat); CatNames are what is spoken.
+        private static readonly string[] CatKeys    = { "all", "exits", "people", "chests", "enemies", "interactables" };
+        private static readonly string[] CatNames   = { "all", "exits", "people", "chests", "enemies", "interactables" };
         private float navBuilt = -100f;
         private string navSelKey;
         private object navMapRef;
