@@ -250,6 +250,8 @@ namespace GeoMythicaAccess
                         else
                         {
                             Log("menu open " + tn);
+                            // A described menu needs no screen-text fallback.
+                            describedMenus.Add(tn);
                             if (opened.Length > 0) Speak(opened, true, "menu");
                         }
                     }
@@ -387,10 +389,9 @@ namespace GeoMythicaAccess
                 {
                     // The key is menu state, absolute item index and item count, so a change in
                     // any of them re-reads the item, as does a list that grows or shrinks under a
-                    // still cursor. The "open|" prefix makes a first frame in the menu differ from
-                    // any earlier key, so returning to the same item still speaks.
+                    // still cursor. The key is cleared whenever the menu is not open, so returning
+                    // to the same item still speaks.
                     string key = cc2.menuState + "|" + (cc2.menuTop + cc2.menuSelection) + "|" + cc2.menuItems.Count;
-                    if (lastCombatState != CombatController.States.Menu) key = "open|" + key;
                     if (key != lastCombatKey)
                     {
                         // Computed before lastCombatKey is overwritten. It is true when the menu

@@ -34,6 +34,7 @@ namespace GeoMythicaAccess.Tests
         {
             Start();
             Host.Flags.Clear();
+            CloseTutorial();
             Host.Gm.StartTitleScreen();
             Host.Frames(2);
             Press("Enter");
@@ -48,10 +49,13 @@ namespace GeoMythicaAccess.Tests
             DungeonInstance d = NewGame();
             d.playerCharacter.pos = new Vector2(10 * 16 + 8, -8 * 16 - 8);
             Host.Frames(2);
-            Host.Gm.ui.tutorialMessageMenu.activeSelf = false;
+            CloseTutorial();
             Host.Frames(2);
             return d.combatController;
         }
+
+        // The tutorial panel, shown at the run's first fight, closed as Enter closes it.
+        static void CloseTutorial() { Host.Gm.ui.tutorialMessageMenu.activeSelf = false; Host.Gm.ui.tutorialMessageMenuText.text = string.Empty; }
 
         public static void Press(string keys) { Host.Press(keys); }
         public static void Frames(int n) { Host.Frames(n); }
