@@ -395,11 +395,10 @@ namespace GeoMythicaAccess
                     if (key != lastCombatKey)
                     {
                         // Computed before lastCombatKey is overwritten. It is true when the menu
-                        // state differs from the previous key's state, with or without the "open|"
-                        // prefix. For example, "SelectSkill|3|5" after "Combat|0|4" is a reopen,
-                        // so the state name is spoken first.
-                        bool reopen = !lastCombatKey.StartsWith(cc2.menuState + "|")
-                            && !lastCombatKey.StartsWith("open|" + cc2.menuState + "|");
+                        // state differs from the previous key's state. For example,
+                        // "SelectSkill|3|5" after "Combat|0|4" is a reopen, so the state name is
+                        // spoken first.
+                        bool reopen = !lastCombatKey.StartsWith(cc2.menuState + "|");
                         lastCombatKey = key;
                         int idx = cc2.menuTop + cc2.menuSelection;
                         // If the index is out of range, only a reopen is announced, by state name
