@@ -313,7 +313,8 @@ namespace GeoMythicaAccess.Example
                     typeof(WorldMapInstance).GetMethod("StartTalkToNpc", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(w, new object[] { n });
         }
 
-        static Vector2 Tile(int c, int r) { return new Vector2(c * 16 + 8, -r * 16 - 8); }
+        // The pixel centre of tile column c, row r.
+        public static Vector2 Tile(int c, int r) { return new Vector2(c * 16 + 8, -r * 16 - 8); }
 
         // The maps, items, shop and skills of the small game.
         static void BuildWorld()

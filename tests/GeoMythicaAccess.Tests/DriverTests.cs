@@ -8,21 +8,20 @@ namespace GeoMythicaAccess.Tests
 {
     public class DriverTests
     {
-        static string P(string name) { return Path.Combine(Game.Dir, name); }
 
         // Runs the lines through the plug-in's test driver and gives its log; autotest.done.txt is removed after.
         static string Drive(params string[] lines)
         {
-            File.WriteAllLines(P("autotest.txt"), lines);
+            File.WriteAllLines(Game.PathOf("autotest.txt"), lines);
             Game.Set("driverDone", false);
             Game.Set("driverIdx", 0);
             Game.Set("driverWait", 0f);
             Game.Call("LoadDriver");
             Game.Mark();
             Game.Frames(lines.Length + 5);
-            bool renamed = !File.Exists(P("autotest.txt")) && File.Exists(P("autotest.done.txt"));
-            File.Delete(P("autotest.txt"));
-            File.Delete(P("autotest.done.txt"));
+            bool renamed = !File.Exists(Game.PathOf("autotest.txt")) && File.Exists(Game.PathOf("autotest.done.txt"));
+            File.Delete(Game.PathOf("autotest.txt"));
+            File.Delete(Game.PathOf("autotest.done.txt"));
             Assert.True(renamed);
             return string.Join("\n", Game.Since());
         }

@@ -7,7 +7,6 @@ namespace GeoMythicaAccess.Tests
 {
     public class FightTests
     {
-        static Vector2 Tile(int c, int r) { return new Vector2(c * 16 + 8, -r * 16 - 8); }
         static void SetSfx(string name, object v) { Game.Sfx.GetField(name).SetValue(null, v); }
         // A fight with the slimes standing still, so only the hero's moves change distances.
         static CombatController StillFight()
@@ -49,12 +48,12 @@ namespace GeoMythicaAccess.Tests
         {
             CombatController cc = StillFight();
             CharacterInstance p = Host.Gm.dungeon.playerCharacter;
-            p.pos = Tile(7, 8);
+            p.pos = Host.Tile(7, 8);
             Game.Mark();
             Game.Press("Shift+Home");
             Game.Frames(60);
             Assert.Equal(new[] { "Walking to Slime", "In range" }, Game.Spoken().Split('\n').Where(l => l.StartsWith("Walking") || l == "In range"));
-            p.pos = Tile(7, 8);
+            p.pos = Host.Tile(7, 8);
             SetSfx("tWalkOn", true);
             try
             {
@@ -106,8 +105,8 @@ namespace GeoMythicaAccess.Tests
         public void HitDefeatAndSwingSounds()
         {
             CombatController cc = StillFight();
-            cc.npcs[0].pos = Tile(11, 8);
-            cc.npcs[1].pos = Tile(14, 3);
+            cc.npcs[0].pos = Host.Tile(11, 8);
+            cc.npcs[1].pos = Host.Tile(14, 3);
             NavigationTests.Played();
             for (int i = 0; i < 3; i++) Game.Press("Enter");
             string[] hits = { "hit", "swing", "enemy_down" };
@@ -119,8 +118,8 @@ namespace GeoMythicaAccess.Tests
         [Fact]
         public void InReachRules()
         {
-            var p = new CharacterInstance { def = new CharacterLibrary.Definition(), autocast = new Spell { range = Spell.Ranges.Melee }, pos = Tile(5, 5) };
-            bool R(int c, int r, int width = 14) { return (bool)Game.Call("InReach", p, new NpcInstance { def = new NpcLibrary.Definition { colliderWidth = width }, pos = Tile(c, r) }); }
+            var p = new CharacterInstance { def = new CharacterLibrary.Definition(), autocast = new Spell { range = Spell.Ranges.Melee }, pos = Host.Tile(5, 5) };
+            bool R(int c, int r, int width = 14) { return (bool)Game.Call("InReach", p, new NpcInstance { def = new NpcLibrary.Definition { colliderWidth = width }, pos = Host.Tile(c, r) }); }
             Assert.True(R(6, 6));
             Assert.True(R(7, 5));
             Assert.False(R(7, 6));

@@ -47,7 +47,7 @@ namespace GeoMythicaAccess.Tests
         public static CombatController Fight()
         {
             DungeonInstance d = NewGame();
-            d.playerCharacter.pos = new Vector2(10 * 16 + 8, -8 * 16 - 8);
+            d.playerCharacter.pos = Host.Tile(10, 8);
             Host.Frames(2);
             CloseTutorial();
             Host.Frames(2);
@@ -56,6 +56,9 @@ namespace GeoMythicaAccess.Tests
 
         // The tutorial panel, shown at the run's first fight, closed as Enter closes it.
         static void CloseTutorial() { Host.Gm.ui.tutorialMessageMenu.activeSelf = false; Host.Gm.ui.tutorialMessageMenuText.text = string.Empty; }
+
+        // A file in the plug-in folder.
+        public static string PathOf(string name) { return Path.Combine(Dir, name); }
 
         public static void Press(string keys) { Host.Press(keys); }
         public static void Frames(int n) { Host.Frames(n); }

@@ -20,7 +20,6 @@ namespace GeoMythicaAccess.Tests
         }
 
         static void Hold(int vk, int frames) { Host.Hold(vk, true); Game.Frames(frames); Host.Hold(vk, false); Game.Frames(3); }
-        static Vector2 Tile(int c, int r) { return new Vector2(c * 16 + 8, -r * 16 - 8); }
 
         // Job 7: Page Down/Up step through the nearby list nearest first, with a locked exit's reason and a spot's label;
         // Home gives directions, End reads the list; after going out and back the exit reads "visited"; Shift+Page Down filters.
@@ -41,7 +40,7 @@ namespace GeoMythicaAccess.Tests
             Assert.Contains("Shop, 6 east 2 south, 8 tiles. Enemy Slime", s[5]);
             // Out through the door with the key, and back in from the world map.
             Host.Flags.Add("old key");
-            d.playerCharacter.pos = Tile(6, 1); d.playerCharacter.direction = Direction.North;
+            d.playerCharacter.pos = Host.Tile(6, 1); d.playerCharacter.direction = Direction.North;
             Game.Press("Enter");
             Game.Press("Up");
             Game.Press("Enter");
@@ -96,9 +95,9 @@ namespace GeoMythicaAccess.Tests
             Game.Press("F6");
             Assert.Equal("", Played());
             Game.Mark();
-            d.playerCharacter.pos = Tile(3, 2);
+            d.playerCharacter.pos = Host.Tile(3, 2);
             Hold(0x26, 20);
-            d.playerCharacter.pos = Tile(2, 6);
+            d.playerCharacter.pos = Host.Tile(2, 6);
             Hold(0x28, 20);
             Host.Gm.StartWorldMap("world", 6, 4, Direction.South);
             Game.Frames(2);

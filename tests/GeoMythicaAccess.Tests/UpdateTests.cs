@@ -12,7 +12,6 @@ namespace GeoMythicaAccess.Tests
 {
     public class UpdateTests : IDisposable
     {
-        static string P(string name) { return Path.Combine(Game.Dir, name); }
 
         // Runs frames, with real time between them for the helper process, until the condition holds (20 s at most).
         static bool Until(Func<bool> done)
@@ -26,7 +25,7 @@ namespace GeoMythicaAccess.Tests
         static void Check(string version)
         {
             Game.Start();
-            File.WriteAllText(P("version.txt"), "mod=geomythica\nversion=" + version + "\ndownload=https://example.invalid/geomythica.zip\nsha256="
+            File.WriteAllText(Game.PathOf("version.txt"), "mod=geomythica\nversion=" + version + "\ndownload=https://example.invalid/geomythica.zip\nsha256="
                 + new string('a', 64) + "\nchangelog=Faster beacon\n");
             Game.Set("updPhase", 0);
             Game.Call("UpdInit");
@@ -50,8 +49,8 @@ namespace GeoMythicaAccess.Tests
             Game.Frames(15);
             Application.quitRequested = false;
             foreach (string f in new[] { "version.txt", "update_check.txt", "update_log.txt", "update_installed.flag", "update_changelog.txt", "updater_args.txt" })
-                File.Delete(P(f));
-            if (Directory.Exists(P("Update Temp"))) Directory.Delete(P("Update Temp"), true);
+                File.Delete(Game.PathOf(f));
+            if (Directory.Exists(Game.PathOf("Update Temp"))) Directory.Delete(Game.PathOf("Update Temp"), true);
         }
 
         // Job 15: a newer version is offered at the title screen; arrows switch, N skips; Enter takes it: the updater runs,
@@ -74,7 +73,7 @@ namespace GeoMythicaAccess.Tests
             Game.Frames(15);
             Assert.True(Application.quitRequested);
             Application.quitRequested = false;
-            Assert.True(Until(() => File.Exists(P("update_installed.flag"))));
+            Assert.True(Until(() => File.Exists(Game.PathOf("update_installed.flag"))));
             Game.Call("UpdInit");
             Game.Set("updPhase", 9);
             Assert.Contains("Update installed, version 9.9.9. What's new: Faster beacon.", Game.Spoken());
