@@ -36,6 +36,7 @@ namespace GeoMythicaAccess.Example
         static readonly HashSet<int> held = new HashSet<int>();
         static readonly Dictionary<NpcInstance, float> nextAttack = new Dictionary<NpcInstance, float>();
         static bool tutorialShown;
+        static float fleeUntil, calmUntil;
         // Keyboard keys to the game's actions, as the game's own bindings do.
         static readonly Dictionary<int, string> actions = new Dictionary<int, string> { { 0x26, "Up" }, { 0x28, "Down" }, { 0x25, "Left" }, { 0x27, "Right" }, { 0x0D, "Confirm" }, { 0x1B, "Cancel" } };
         static readonly Dictionary<string, int> named = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase)
@@ -170,12 +171,19 @@ namespace GeoMythicaAccess.Example
                 if (Pressed("Confirm")) { Gm.ui.tutorialMessageMenu.activeSelf = false; Gm.ui.tutorialMessageMenuText.text = string.Empty; }
                 return;
             }
+            if (d.mode == DungeonInstance.DungeonModes.Fleeing)
+            {
+                if (Time.time >= fleeUntil) EndFight(d, cc);
+                return;
+            }
             if (cc.state == CombatController.States.Menu) { CommandMenu(d, cc, pc); return; }
             Move(d, pc, h, v);
             if (d.mode == DungeonInstance.DungeonModes.Walk)
             {
+                Follow(Gm.gameData.party);
                 if (Pressed("Cancel")) { Gm.OpenMainMenu(); return; }
                 if (Pressed("Confirm")) Interact(d, pc);
+                if (Time.time < calmUntil) return;
                 foreach (MonsterGroupInstance g in d.monsterGroupInstances)
                     foreach (NpcInstance n in g.npcs)
                         if (n.hp > 0 && Vector2.Distance(n.pos, pc.pos) < 3 * 16f) { StartCombat(d, g, n); return; }
@@ -183,23 +191,38 @@ namespace GeoMythicaAccess.Example
             else if (d.mode == DungeonInstance.DungeonModes.Combat) CombatFrame(d, cc, pc);
         }
 
-        // The hero walks 80 pixels a second; a step that would collide creeps up to the contact instead.
+        // The hero walks 80 pixels a second, each axis on its own, so he slides along what blocks the other.
         static void Move(DungeonInstance d, CharacterInstance pc, float h, float v)
         {
             if (h == 0f && v == 0f) return;
             pc.direction = Math.Abs(h) >= Math.Abs(v) ? (h < 0f ? Direction.West : Direction.East) : (v < 0f ? Direction.South : Direction.North);
             float s = 80f * Dt * Time.timeScale;
-            pc.velocity = new Vector2(h * s, v * s);
-            if (!pc.PreventTileCollision(d) && !pc.PreventNpcCollision(d)) pc.pos = new Vector2(pc.pos.x + pc.velocity.x, pc.pos.y + pc.velocity.y);
-            else
-            {
-                pc.velocity = new Vector2(Math.Sign(h), Math.Sign(v));
-                for (int i = 0; i < s && !pc.PreventTileCollision(d) && !pc.PreventNpcCollision(d); i++) pc.pos = new Vector2(pc.pos.x + pc.velocity.x, pc.pos.y + pc.velocity.y);
-            }
+            Step(d, pc, h * s, 0f);
+            Step(d, pc, 0f, v * s);
             pc.velocity = Vector2.zero;
         }
 
-        // Confirm acts on the tile the hero faces: a chest, a person, or a spot.
+        // A step that would collide creeps up to the contact instead.
+        static void Step(DungeonInstance d, IMovable a, float dx, float dy)
+        {
+            if (dx == 0f && dy == 0f) return;
+            a.velocity = new Vector2(dx, dy);
+            if (!a.PreventTileCollision(d) && !a.PreventNpcCollision(d)) { a.pos = new Vector2(a.pos.x + dx, a.pos.y + dy); return; }
+            a.velocity = new Vector2(Math.Sign(dx), Math.Sign(dy));
+            for (int i = 0; i < Math.Abs(dx + dy) && !a.PreventTileCollision(d) && !a.PreventNpcCollision(d); i++) a.pos = new Vector2(a.pos.x + a.velocity.x, a.pos.y + a.velocity.y);
+        }
+
+        // The allies walk in a line behind the hero, each a tile behind the one ahead.
+        static void Follow(CharacterInstance[] party)
+        {
+            for (int i = 1; i < party.Length; i++)
+            {
+                float dx = party[i - 1].pos.x - party[i].pos.x, dy = party[i - 1].pos.y - party[i].pos.y, dist = (float)Math.Sqrt(dx * dx + dy * dy);
+                if (dist > 16f) party[i].pos = new Vector2(party[i].pos.x + dx * (dist - 16f) / dist, party[i].pos.y + dy * (dist - 16f) / dist);
+            }
+        }
+
+        // Confirm acts on the tile the hero faces: a chest or a person; else on a spot that holds the hero or the point in front.
         static void Interact(DungeonInstance d, CharacterInstance pc)
         {
             int c = (int)Math.Floor(pc.pos.x / 16f), r = (int)Math.Floor(-pc.pos.y / 16f);
@@ -208,21 +231,32 @@ namespace GeoMythicaAccess.Example
                 if (!ch.open && ch.mapDef.tileX == c && -ch.mapDef.tileY == r) { d.OpenChest(ch); Flags.Add(ch.mapDef.item.ToLowerInvariant()); return; }
             foreach (NpcInstance n in d.npcInstances)
                 if (n.mapDef != null && n.mapDef.script != null && (int)Math.Floor(n.pos.x / 16f) == c && (int)Math.Floor(-n.pos.y / 16f) == r) { RunScript(d, n.mapDef.script); return; }
-            Vector2 front = new Vector2(c * 16 + 8, -r * 16 - 8);
+            Vector2Int here = new Vector2Int((int)pc.pos.x, (int)pc.pos.y), front = new Vector2Int(c * 16 + 8, -r * 16 - 8);
             foreach (DungeonMap.Hotspot hs in d.map.hotspots)
-                if (front.x >= hs.rect.xMin && front.x < hs.rect.xMax && front.y >= hs.rect.yMin && front.y < hs.rect.yMax) { RunScript(d, hs.script); return; }
+                if (hs.confirmRequired && (hs.directionRequired == Direction.None || hs.directionRequired == pc.direction) && (hs.rect.Contains(here) || hs.rect.Contains(front))) { RunScript(d, hs.script); return; }
         }
 
+        // Runs a script's commands in order; a message waits for Confirm, which goes on with the commands after it.
         static void RunScript(DungeonInstance d, Script s)
         {
-            foreach (Command cmd in s.commands)
+            for (int i = 0; i < s.commands.Count; i++)
             {
-                if (cmd is StartWorldMapCommand w) { Gm.StartWorldMap(w.path, 2, 3, Direction.South); return; }
+                Command cmd = s.commands[i];
+                if (cmd is StartWorldMapCommand) { EnterWorld(2, 3); return; }
                 if (cmd is ShopCommand) { Gm.mainMenu = new ShopMenu(Gm, () => Gm.mainMenu = null, ShopLibrary.Lib["shop"]); return; }
+                if (cmd is BankCommand) { Gm.mainMenu = new BankMenu(Gm, () => Gm.mainMenu = null); return; }
                 if (cmd is IfCommand ic) { bool ok = ic.conditions.TrueForAll(x => x.Check(d)); RunScript(d, ok ? ic.thenBlock : ic.elseBlock); return; }
+                if (cmd is QueryCommand q) { Gm.ShowQuery(() => { Gm.queryMenu = null; RunScript(d, q.onYes); }, () => Gm.queryMenu = null, "Go up the stairs", "Yes", "No", true, null); return; }
+                cmd.Start(d, d);
+                if (d.mode == DungeonInstance.DungeonModes.Message) { d.currentScript = s; d.currentScriptCommandIndex = i; return; }
             }
-            d.currentScript = s; d.currentScriptCommandIndex = 0;
-            s.commands[0].Start(d, d);
+        }
+
+        // The world map, with its one traveller.
+        public static void EnterWorld(int x, int y)
+        {
+            Gm.StartWorldMap("world", x, y, Direction.South);
+            Gm.worldMap.npcInstances.Add(new WorldMapInstance.NpcInstance { tile = new Vector2Int(4, 3), messageBlocks = { new[] { "Traveller: Hill town is to the south-east.", "Keep clear of the forest." } } });
         }
 
         static void StartCombat(DungeonInstance d, MonsterGroupInstance g, NpcInstance touched)
@@ -235,28 +269,53 @@ namespace GeoMythicaAccess.Example
             Gm.ui.tutorialMessageMenuText.text = "Walk up to an enemy and press Enter to attack. Escape opens the command menu.";
         }
 
-        // Enemies walk at their move speed to the hero and hit every attack interval; Enter attacks, Escape opens commands.
+        // Each enemy goes for the nearest living party member (the hero while Trash Talk is on him), walks to it at its move
+        // speed and hits it every attack interval; an ally sent to a tile walks there. Enter attacks, Escape opens commands.
         static void CombatFrame(DungeonInstance d, CombatController cc, CharacterInstance pc)
         {
             if (Pressed("Confirm")) { Attack(cc, pc, "Attack"); return; }
             if (Pressed("Cancel"))
             {
-                cc.menuItems = new List<CombatController.MenuItem> { new CombatController.MenuItem { text = "Attack" }, new CombatController.MenuItem { text = "Trash Talk", description = "Enemies go for you" } };
+                cc.menuItems = new List<CombatController.MenuItem> { new CombatController.MenuItem { text = "Attack" }, new CombatController.MenuItem { text = "Trash Talk", description = "Enemies go for you" }, new CombatController.MenuItem { text = "Run" } };
                 typeof(CombatController).GetMethod("StartCombatMenu", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(cc, null);
                 return;
             }
+            if (Time.timeScale == 0f) return;
+            foreach (CharacterInstance a in Gm.gameData.party)
+            {
+                if (a.combatState != ActorInstance.CombatStates.MovingToDestination || a.destinationTile == null) continue;
+                Vector2 to = Util.ToPixelPos(a.destinationTile.Value);
+                float dx = to.x - a.pos.x, dy = to.y - a.pos.y, dist = (float)Math.Sqrt(dx * dx + dy * dy), s = Math.Min(dist, 80f * Dt * Time.timeScale);
+                if (dist > 0f) a.pos = new Vector2(a.pos.x + dx / dist * s, a.pos.y + dy / dist * s);
+                if (dist <= s) { a.ResetDestination(); a.combatState = ActorInstance.CombatStates.NotTakingAction; }
+            }
+            bool taunted = pc.buffInstances.Exists(b => b.def != null && b.def.id == "TrashTalk");
             foreach (NpcInstance n in cc.npcs)
             {
-                if (n.hp <= 0 || Time.timeScale == 0f) continue;
-                float dx = pc.pos.x - n.pos.x, dy = pc.pos.y - n.pos.y, dist = (float)Math.Sqrt(dx * dx + dy * dy);
-                if (dist > 14f) { float s = Math.Min(dist - 14f, n.GetMoveSpeed() * Time.timeScale); n.pos = new Vector2(n.pos.x + dx / dist * s, n.pos.y + dy / dist * s); }
-                if (dist > 20f) continue;
+                if (n.hp <= 0) continue;
+                n.target = taunted ? pc : null;
+                foreach (CharacterInstance c in Gm.gameData.party)
+                    if (!taunted && c.hp > 0 && (n.target == null || Vector2.Distance(c.pos, n.pos) < Vector2.Distance(n.target.pos, n.pos))) n.target = c;
+                ActorInstance t = n.target;
+                // It stops where the two colliders touch.
+                float dx = t.pos.x - n.pos.x, dy = t.pos.y - n.pos.y, dist = (float)Math.Sqrt(dx * dx + dy * dy), gap = Math.Max(Math.Abs(dx), Math.Abs(dy));
+                if (gap > 14f) { float s = Math.Min(gap - 14f, n.GetMoveSpeed() * Time.timeScale); n.pos = new Vector2(n.pos.x + dx / dist * s, n.pos.y + dy / dist * s); }
+                if (gap > 16f) continue;
                 if (!nextAttack.TryGetValue(n, out float at)) at = nextAttack[n] = Time.time + n.GetAttackInterval();
                 if (Time.time < at) continue;
-                pc.TakeDamage(3);
+                t.TakeDamage(3);
                 nextAttack[n] = Time.time + n.GetAttackInterval();
                 if (pc.hp <= 0) { d.mode = DungeonInstance.DungeonModes.GameOver; return; }
             }
+        }
+
+        // The fight ends: the party stops fighting and walks again, and no new fight starts for three seconds.
+        static void EndFight(DungeonInstance d, CombatController cc)
+        {
+            foreach (CharacterInstance c in Gm.gameData.party) c.inCombat = false;
+            cc.active = false;
+            d.mode = DungeonInstance.DungeonModes.Walk;
+            calmUntil = Time.time + 3f;
         }
 
         static void CommandMenu(DungeonInstance d, CombatController cc, CharacterInstance pc)
@@ -267,6 +326,7 @@ namespace GeoMythicaAccess.Example
             if (!Pressed("Confirm")) return;
             cc.state = CombatController.States.None;
             if (cc.menuSelection == 0) { Attack(cc, pc, "Attack"); return; }
+            if (cc.menuSelection == 2) { d.mode = DungeonInstance.DungeonModes.Fleeing; fleeUntil = Time.time + 1f; return; }
             Spell tt = SpellLibrary.Lib["TrashTalk"];
             tt.Execute(pc);
             pc.ApplyBuff(new BuffInstance(Gm, pc.GetCurrentState(), pc, tt) { def = tt.GetBuff(pc) });
@@ -288,6 +348,9 @@ namespace GeoMythicaAccess.Example
             }
             if (any) return;
             foreach (CharacterInstance c in Gm.gameData.party) c.inCombat = false;
+            // The defeated group leaves the room.
+            Gm.dungeon.npcInstances.RemoveAll(n => cc.monsterGroup.npcs.Contains(n));
+            Gm.dungeon.monsterGroupInstances.Remove(cc.monsterGroup);
             Gm.gameData.currencies[0].amount += 12;
             cc.postCombatMessages = new List<CombatController.PostCombatMessage> { new CombatController.PostCombatMessage { text = "Won 12 dollars." }, new CombatController.PostCombatMessage { text = "Gio reached level 3." } };
             cc.currentPostCombatMessage = 0;
@@ -308,6 +371,8 @@ namespace GeoMythicaAccess.Example
             w.messageText = here == null ? null : here.name;
             if (!Pressed("Confirm")) return;
             if (here != null && here.dungeonPath != null) { Gm.StartDungeon(here.dungeonPath, Tile(6, 2), Direction.South, Tile(5, 2), Tile(7, 2), true, true, false); Populate(Gm.dungeon); return; }
+            // The inn at Hill town heals the party.
+            if (here != null && here.name == "Hill town") { Gm.ShowBigQuery(() => { foreach (CharacterInstance c in gd.party) c.hp = c.maxHp; Gm.queryMenu = null; }, () => Gm.queryMenu = null, "Hill town", "Rest at the inn", "Rest", "Walk on", true, null); return; }
             foreach (WorldMapInstance.NpcInstance n in w.npcInstances)
                 if (Math.Abs(n.tile.x - gd.currentWorldMapTileX) + Math.Abs(n.tile.y - gd.currentWorldMapTileY) == 1)
                     typeof(WorldMapInstance).GetMethod("StartTalkToNpc", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(w, new object[] { n });
@@ -332,10 +397,13 @@ namespace GeoMythicaAccess.Example
                 }
             }
             room.tileSprites[6][0] = "WoodenDoor";
+            room.tileObstacles[9][2] = true; // the chest
             var locked = new Script { commands = { new MessageCommand { text = "The door is locked." } } };
-            var exit = new IfCommand { conditions = { new FlagCondition { name = "old key" } }, thenBlock = new Script { commands = { new StartWorldMapCommand { path = "world" } } }, elseBlock = locked };
+            var leave = new Script { commands = { new ShowSceneCommand { text = "Daylight, at last." }, new StartWorldMapCommand { path = "world" } } };
+            var exit = new IfCommand { conditions = { new FlagCondition { name = "old key" } }, thenBlock = new Script { commands = { new QueryCommand { onYes = leave } } }, elseBlock = locked };
             room.hotspots.Add(new DungeonMap.Hotspot { rect = new RectInt(96, -16, 16, 16), confirmRequired = true, directionRequired = Direction.North, script = new Script { commands = { exit } } });
-            room.hotspots.Add(new DungeonMap.Hotspot { rect = new RectInt(160, -128, 16, 16), confirmRequired = true, script = new Script { commands = { new ShopCommand() } } });
+            room.hotspots.Add(new DungeonMap.Hotspot { rect = new RectInt(160, -112, 16, 16), confirmRequired = true, script = new Script { commands = { new ShopCommand() } } });
+            room.hotspots.Add(new DungeonMap.Hotspot { rect = new RectInt(16, -112, 16, 16), confirmRequired = true, script = new Script { commands = { new BankCommand() } } });
             DungeonMap.Lib["cellar"] = room;
 
             var world = new WorldMap { displayName = "Green valley", sizeXTiles = 10, sizeYTiles = 10, tileSprites = new string[10][], tileObstacles = new bool[10][] };
@@ -370,14 +438,17 @@ namespace GeoMythicaAccess.Example
             gd.quests.Add(new Quest { name = "Visit Hill town", description = "Someone waits for you in Hill town." });
             gd.inventory.Add(new GameData.InventorySlot { name = "Potion", quantity = 3 });
             Gm.StartDungeon("cellar", Tile(4, 5), Direction.South, Tile(3, 5), Tile(3, 6), true, true, false);
-            Populate(Gm.dungeon);
+            DungeonInstance d = Gm.dungeon;
+            Populate(d);
+            var dayOne = new Script { commands = { new ShowTextOverlayCommand { text = "Day one" } } };
+            Gm.mainMenu = new TextCrawlMenu(new[] { "Long ago, the valley's key was lost.", "You wake in an old cellar." }, () => { Gm.mainMenu = null; RunScript(d, dayOne); });
         }
 
         // The cellar's people, chest and enemies.
         static void Populate(DungeonInstance d)
         {
             var man = new NpcInstance { def = new NpcLibrary.Definition { name = "Old man" }, pos = Tile(2, 8), hp = 1, maxHp = 1 };
-            man.mapDef = new DungeonMap.Npc { script = new Script { commands = { new MessageCommand { text = "The key to the door is in the chest." } } } };
+            man.mapDef = new DungeonMap.Npc { script = new Script { commands = { new MultiMessageCommand { messages = new[] { "Old man: Awake at last?", "The key to the door is in the chest." } } } } };
             d.npcInstances.Add(man);
             d.chestInstances.Add(new DungeonInstance.ChestInstance { mapDef = new DungeonMap.Chest { tileX = 9, tileY = -2, item = "Old key" } });
             var group = new MonsterGroupInstance { combatBounds = new RectInt(1, -10, 13, 9) };

@@ -255,12 +255,12 @@ namespace GeoMythicaAccess
                         {
                             CombatController cc = gm.dungeon.combatController;
                             // Cleared first so only the two test lines are shown, from the first
-                            // one. The mode is set to Combat so the dungeon displays them.
+                            // one. The mode is set to PostCombat so the dungeon displays them.
                             cc.postCombatMessages.Clear();
                             cc.postCombatMessages.Add(new CombatController.PostCombatMessage { text = "Test: Gio reached level 2!" });
                             cc.postCombatMessages.Add(new CombatController.PostCombatMessage { text = "Test: Earned 12 XP and 3 USD." });
                             cc.currentPostCombatMessage = 0;
-                            gm.dungeon.mode = DungeonInstance.DungeonModes.Combat;
+                            gm.dungeon.mode = DungeonInstance.DungeonModes.PostCombat;
                         }
                         break;
                     case "postnext":

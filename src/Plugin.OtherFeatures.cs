@@ -376,7 +376,7 @@ namespace GeoMythicaAccess
             // With fewer than 3 tiles there is nothing to smooth.
             if (path.Count < 3) return path;
             Func<int, int, bool> obst = delegate(int c, int r) { return pf.IsCenterPosObstacle(Util.ToPixelPos(CombatTile(c, r))); };
-            bool explore = d.mode == DungeonInstance.DungeonModes.Explore;
+            bool explore = d.mode == DungeonInstance.DungeonModes.Walk;
             List<Vector2Int> tidy = null;
             try
             {

@@ -69,7 +69,7 @@ public class Pathfinder
 
 public class DungeonInstance
 {
-    public enum DungeonModes { Walk = 0, Message, Combat, PostCombat, Fleeing, GameOver, Explore }
+    public enum DungeonModes { Walk = 0, Message, Combat, PostCombat, Fleeing, GameOver }
     public class ChestInstance { public DungeonMap.Chest mapDef; public bool open; }
 
     public string path;
@@ -140,18 +140,12 @@ public class MessageCommand : Command
     public override void Start(DungeonInstance dungeon, DungeonInstance instance) { dungeon.messageText = text; dungeon.mode = DungeonInstance.DungeonModes.Message; }
 }
 
-// Several messages, one per Confirm.
+// Several messages in one command, shown together in one message box.
 public class MultiMessageCommand : Command
 {
     public string[] messages;
-    int index;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override void Start(DungeonInstance dungeon, DungeonInstance instance) { index = 0; dungeon.messageText = messages[0]; dungeon.mode = DungeonInstance.DungeonModes.Message; }
-    public override void OnKey(string key, DungeonInstance dungeon, DungeonInstance instance)
-    {
-        if (key == "Confirm" && index + 1 < messages.Length) { dungeon.messageText = messages[++index]; return; }
-        base.OnKey(key, dungeon, instance);
-    }
+    public override void Start(DungeonInstance dungeon, DungeonInstance instance) { dungeon.messageText = string.Join("\n", messages); dungeon.mode = DungeonInstance.DungeonModes.Message; }
 }
 
 public class ShowTextOverlayCommand : Command

@@ -1,4 +1,4 @@
-// Stand-in for the game's own menus (title screen, main menu and its submenus, shop, queries, text crawl): the members the
+// Stand-in for the game's own menus (title screen, main menu and its submenus, shop, bank, queries, text crawl): the members the
 // plug-in uses, plain. Not the game. Each menu declares its own six key methods (the plug-in hooks them per menu type);
 // up and down (left and right for tabs) move a selection within its range, confirm and cancel do what the menu is for.
 using System;
@@ -356,4 +356,26 @@ public class TextCrawlMenu : MenuModel
     [NI(N)] public override void OnRightKey() { }
     [NI(N)] public override void OnConfirm() { onDone?.Invoke(); }
     [NI(N)] public override void OnCancel() { onDone?.Invoke(); }
+}
+
+// The bank: its text is drawn in a UI Text on a Canvas while it is open; confirm or cancel closes it.
+public class BankMenu : MenuModel
+{
+    readonly Action onClose;
+    readonly UnityEngine.UI.Text label;
+    public BankMenu(GameMaster gm, Action onClose)
+    {
+        this.onClose = onClose;
+        label = new GameObject("BankText").AddComponent<UnityEngine.UI.Text>();
+        label.canvas = new GameObject("BankCanvas").AddComponent<Canvas>();
+        label.rectTransform.rect = new Rect { width = 300, height = 40 };
+        GameData.CurrencySlot money = gm.gameData.currencies.Find(c => c.name == "USD");
+        label.text = "Bank. You carry " + (money == null ? 0m : money.amount) + " USD; nothing is saved here yet.";
+    }
+    [NI(N)] public override void OnUpKey() { }
+    [NI(N)] public override void OnDownKey() { }
+    [NI(N)] public override void OnLeftKey() { }
+    [NI(N)] public override void OnRightKey() { }
+    [NI(N)] public override void OnConfirm() { OnCancel(); }
+    [NI(N)] public override void OnCancel() { UnityEngine.Object.Destroy(label.canvas.gameObject); UnityEngine.Object.Destroy(label.gameObject); onClose?.Invoke(); }
 }

@@ -31,7 +31,7 @@ namespace GeoMythicaAccess.Tests
         public void DriverRunsTheScript()
         {
             Game.Fight();
-            string log = Drive("pos", "party", "hotkey 48", "easy on", "npcspeed", "trashtalk", "easy off");
+            string log = Drive("pos", "party", "hotkey 48", "easy on", "npcspeed", "trashtalk", "easy off", "postcombat");
             Assert.Contains("TEST DRIVER> pos", log);
             Assert.Contains("[hotkey] Old cellar, x 10, y 8", log);
             Assert.Contains("[hotkey] Gio", log);
@@ -40,6 +40,7 @@ namespace GeoMythicaAccess.Tests
             Assert.Contains("TEST DRIVER npcspeed 0 Slime: def.walkSpeed 0.8, GetMoveSpeed 0.48", log);
             Assert.Contains("TEST DRIVER trashtalk: buff TrashTalk applied, tickCount 6, framesPerTick 30 (easy True)", log);
             Assert.Contains("TEST DRIVER: easy False", log);
+            Assert.Contains("SPOKEN rc=0 (queued) [dialogue:postcombat] Test: Gio reached level 2!", log);
             Assert.Contains("TEST DRIVER: finished", log);
         }
 

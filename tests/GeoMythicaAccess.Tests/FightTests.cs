@@ -69,16 +69,17 @@ namespace GeoMythicaAccess.Tests
             Assert.Contains("[target] In range", log);
         }
 
-        // Job 11: an enemy that targets an ally sounds the escort tone, one next to the ally the alarm, with "Protect Mira";
-        // A turns it off. With easier fights, a badly hurt ally next to a walking enemy is sent away to a safer tile.
+        // Job 11: an enemy that goes for an ally (the nearest to it) sounds the escort tone, one next to the ally the alarm,
+        // with "Protect Mira"; A turns it off. With easier fights, a badly hurt ally next to a walking enemy is sent away to a safer tile.
         [Fact]
         public void ProtectAllyAndRetreat()
         {
             CombatController cc = StillFight();
-            CharacterInstance mira = Host.Gm.gameData.party[1];
+            CharacterInstance[] party = Host.Gm.gameData.party;
+            CharacterInstance mira = party[1];
             NpcInstance slime = cc.npcs[0];
+            party[0].pos = Host.Tile(3, 2); party[2].pos = Host.Tile(3, 3);
             mira.pos = slime.pos - new Vector2(48, 0);
-            slime.target = mira;
             NavigationTests.Played(); Game.Mark();
             Game.Frames(10);
             mira.pos = slime.pos - new Vector2(16, 0);

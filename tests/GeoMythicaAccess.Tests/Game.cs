@@ -29,7 +29,7 @@ namespace GeoMythicaAccess.Tests
             Host.Frames(15);
         }
 
-        // A new game from the title screen: the party stands in the cellar.
+        // A new game from the title screen, its intro closed: the party stands in the cellar.
         public static DungeonInstance NewGame()
         {
             Start();
@@ -37,6 +37,7 @@ namespace GeoMythicaAccess.Tests
             CloseTutorial();
             Host.Gm.StartTitleScreen();
             Host.Frames(2);
+            Press("Enter");
             Press("Enter");
             Press("Enter");
             Host.Frames(3);

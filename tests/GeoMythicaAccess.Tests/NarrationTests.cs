@@ -33,35 +33,40 @@ namespace GeoMythicaAccess.Tests
             Assert.Equal("Main menu. Money $25.00, 3 GEM. items\nskills\nTitle screen. new game\nload game", Game.Spoken());
         }
 
-        // Job 3: queries, big queries, text crawls, messages, chests, overlays, scenes and area names are spoken by their hooks.
+        // Job 3: the intro's text crawl and overlay, the Old man's messages, the chest, the door's query and scene, the
+        // world's name and Hill town's big query are spoken by their hooks as the game shows them.
         [Fact]
         public void HookedTextIsSpoken()
         {
-            DungeonInstance d = Game.NewGame();
+            Game.Start();
             Game.Mark();
-            Host.Gm.ShowQuery(null, null, "Save now", "Yes", "No", false, null);
+            CharacterInstance p = Game.NewGame().playerCharacter;
+            Assert.EndsWith("Long ago, the valley's key was lost. You wake in an old cellar.\nDay one", Game.Spoken());
+            Game.Mark();
+            foreach (var (c, r, dir) in new[] { (3, 8, Direction.West), (9, 3, Direction.North), (6, 1, Direction.North) })
+            {
+                p.pos = Host.Tile(c, r); p.direction = dir;
+                Game.Press("Enter");
+                Game.Press("Enter");
+            }
+            Host.Gm.gameData.currentWorldMapTileX = Host.Gm.gameData.currentWorldMapTileY = 8;
             Game.Frames(2);
-            Host.Gm.queryMenu = null;
-            Host.Gm.ShowBigQuery(null, null, "A fork", "Which way", "Left", "Right", true, null);
-            Game.Frames(2);
-            Host.Gm.queryMenu = null;
-            Host.Gm.mainMenu = new TextCrawlMenu(new[] { "Long ago", "a key was lost." }, null);
-            Game.Frames(2);
-            Host.Gm.mainMenu = null;
-            new MessageCommand { text = "Hello." }.Start(d, d);
-            d.OpenChest(d.chestInstances[0]);
-            new ShowTextOverlayCommand { text = "Day one" }.Start(d, d);
-            new ShowSceneCommand { text = "Dawn breaks" }.Start(d, d);
-            Host.Gm.StartWorldMap("world", 2, 3, Direction.South);
-            Game.Frames(2);
-            Assert.Equal("Save now. Yes or No. No selected.\nA fork. Which way. Left or Right. Left selected.\nLong ago a key was lost.\n"
-                + "Hello.\nFound Old key.\nDay one\nDawn breaks\nGreen valley", Game.Spoken());
+            Game.Press("Enter");
+            Assert.Equal("Old man: Awake at last? The key to the door is in the chest.\nFound Old key.\nGo up the stairs. Yes or No. Yes selected.\n"
+                + "Daylight, at last.\nGreen valley\nHill town\nHill town. Rest at the inn. Rest or Walk on. Rest selected.", Game.Spoken());
         }
 
-        // Job 4: a fight is told from its start to the messages after it, then defeat, the end of a long wait, world talk and places.
+        // Job 4: fleeing; a fight is told from its start to the messages after it, then defeat, the end of a long wait, world talk and places.
         [Fact]
         public void FightAndWorldAreNarrated()
         {
+            Game.Fight();
+            Game.Mark();
+            foreach (string k in new[] { "Escape", "Down", "Down", "Enter" }) Game.Press(k);
+            Game.Frames(35);
+            Assert.EndsWith("Run\nFleeing", Game.Spoken());
+            Assert.Equal(DungeonInstance.DungeonModes.Walk, Host.Gm.dungeon.mode);
+            Game.Frames(100); // no fight starts for three seconds after fleeing
             Game.Mark();
             Game.Fight();
             DungeonInstance d = Host.Gm.dungeon;
@@ -81,20 +86,19 @@ namespace GeoMythicaAccess.Tests
             Game.Frames(190);
             Host.Gm.fader.faded = false;
             Game.Frames(2);
-            Host.Gm.StartWorldMap("world", 2, 3, Direction.South);
-            Host.Gm.worldMap.npcInstances.Add(new WorldMapInstance.NpcInstance { tile = new Vector2Int(3, 3), messageBlocks = { new[] { "Hello there.", "Hill town is east." } } });
-            foreach (string k in new[] { "Enter", "Enter", "Enter", "Up" }) Game.Press(k);
+            Host.EnterWorld(3, 3);
+            foreach (string k in new[] { "Enter", "Enter", "Enter", "Left", "Up" }) Game.Press(k);
             Assert.Matches("^Press Enter to hit\\.\nFight on\nCommand menu\\. Commands\\. Attack\nTrash Talk\\. Enemies go for you\n"
                 + "Combat over\nWon 12 dollars\\.\nGio reached level 3\\.\nThe party was defeated\nYou can move now\n"
-                + "Green valley\nHello there\\.\nHill town is east\\.\nOld cellar$", Game.Spoken());
+                + "Green valley\nTraveller: Hill town is to the south-east\\.\nKeep clear of the forest\\.\nOld cellar$", Game.Spoken());
         }
 
-        // Job 5: the visible text of a menu that Describe does not know is read once it settles; a described
+        // Job 5: the visible text of a menu that Describe does not know (the bank) is read once it settles; a described
         // menu's screen text is not read again.
         [Fact]
         public void UnknownMenuScreenTextIsRead()
         {
-            Game.NewGame();
+            DungeonInstance d = Game.NewGame();
             Game.Press("Escape");
             var label = new GameObject("Hint").AddComponent<Text>();
             label.text = "Pick a card";
@@ -102,13 +106,15 @@ namespace GeoMythicaAccess.Tests
             label.rectTransform.rect = new Rect { width = 100, height = 20 };
             Game.Mark();
             Game.Frames(20);
-            Assert.Equal(string.Empty, Game.Spoken());
-            Host.Gm.mainMenu = new OddMenu();
-            Game.Frames(20);
-            Host.Gm.mainMenu = null;
             Object.Destroy(label.gameObject);
             Object.Destroy(label.canvas.gameObject);
-            Assert.Equal("Pick a card", Game.Spoken());
+            Game.Press("Escape");
+            Assert.Equal(string.Empty, Game.Spoken());
+            d.playerCharacter.pos = Host.Tile(1, 6);
+            Game.Press("Enter");
+            Game.Frames(20);
+            Game.Press("Escape");
+            Assert.Equal("Bank. You carry 25 USD; nothing is saved here yet.", Game.Spoken());
         }
 
         const string Quests = "Leave the cellar. Find a way out of the old cellar. Visit Hill town. Someone waits for you in Hill town.";

@@ -29,27 +29,26 @@ namespace GeoMythicaAccess.Tests
             DungeonInstance d = Game.NewGame();
             Game.Get<HashSet<string>>("visitedAreas").Remove("W:world");
             Game.Mark();
-            foreach (string k in new[] { "PageDown", "PageDown", "PageDown", "PageUp", "Home", "End" }) Game.Press(k);
+            foreach (string k in new[] { "PageDown", "PageDown", "PageDown", "PageDown", "PageUp", "Home", "End" }) Game.Press(k);
             string[] s = Game.Spoken().Split('\n');
             string exit = "Exit to Green valley, closed for now. Pressing Confirm says: The door is locked., 2 east 4 north, 6 tiles";
-            Assert.EndsWith("Old man, 2 west 3 south, 5 tiles. 1 of 6", s[0]);
-            Assert.EndsWith(exit + ". 2 of 6", s[1]);
-            Assert.EndsWith("Chest, unopened, 5 east 3 north, 8 tiles. 3 of 6", s[2]);
-            Assert.EndsWith(exit + ". 2 of 6", s[3]);
-            Assert.EndsWith(exit + ". Directions: 2 northeast, 2 north. Then face north and press Confirm.", s[4]);
-            Assert.Contains("Shop, 6 east 2 south, 8 tiles. Enemy Slime", s[5]);
+            Assert.EndsWith("Bank, 3 west 1 south, 4 tiles. 1 of 7", s[0]);
+            Assert.EndsWith("Old man, 2 west 3 south, 5 tiles. 2 of 7", s[1]);
+            Assert.EndsWith(exit + ". 3 of 7", s[2]);
+            Assert.EndsWith("Shop, 6 east 1 south, 7 tiles. 4 of 7", s[3]);
+            Assert.EndsWith(exit + ". 3 of 7", s[4]);
+            Assert.EndsWith(exit + ". Directions: 2 northeast, 2 north. Then face north and press Confirm.", s[5]);
+            Assert.Contains("Chest, unopened, 5 east 3 north, 8 tiles. Enemy Slime", s[6]);
             // Out through the door with the key, and back in from the world map.
             Host.Flags.Add("old key");
             d.playerCharacter.pos = Host.Tile(6, 1); d.playerCharacter.direction = Direction.North;
-            Game.Press("Enter");
-            Game.Press("Up");
-            Game.Press("Enter");
+            foreach (string k in new[] { "Enter", "Enter", "Up", "Enter" }) Game.Press(k);
             Game.Mark();
             Game.Press("PageDown");
             Game.Press("Shift+PageDown");
             Game.Press("Shift+PageUp");
             s = Game.Spoken().Split('\n');
-            Assert.EndsWith("Exit to Green valley, visited, 1 north, 1 tile. 1 of 6", s[0]);
+            Assert.EndsWith("Exit to Green valley, visited, 1 north, 1 tile. 1 of 7", s[0]);
             Assert.EndsWith("exits, 1 thing", s[1]);
         }
 
@@ -59,11 +58,11 @@ namespace GeoMythicaAccess.Tests
         {
             Game.NewGame();
             Game.Mark();
-            for (int i = 0; i < 3; i++) Game.Press("PageDown");
+            for (int i = 0; i < 5; i++) Game.Press("PageDown");
             Game.Press("Shift+Home");
             Game.Frames(150);
             Assert.Contains("Next to Chest, unopened", Game.Spoken());
-            Game.Press("PageDown"); // the shop
+            Game.Press("PageDown"); // a slime
             Game.Press("Shift+Home");
             Game.Mark();
             Game.Press("Space");
@@ -74,7 +73,7 @@ namespace GeoMythicaAccess.Tests
             Game.Frames(2);
             Assert.EndsWith("Stopped, menu", Game.Spoken());
             Host.Gm.ResumePausedGame();
-            Game.Press("PageDown"); // a slime: the fight starts on the way
+            Game.Press("PageDown"); // the other slime: the fight starts on the way
             Game.Press("Shift+Home");
             Game.Mark();
             Game.Frames(100);
@@ -143,7 +142,7 @@ namespace GeoMythicaAccess.Tests
         }
 
         // Rule: TidyPath keeps straight runs (a longer route with fewer turns beats a staircase), goes diagonally when allowed, and finds no route
-        // through a wall; a dungeon route never cuts the corner of an obstacle.
+        // through a wall; a dungeon route steps around people and never cuts the corner of an obstacle.
         [Fact]
         public void TidyPathRoutes()
         {
@@ -157,6 +156,7 @@ namespace GeoMythicaAccess.Tests
             Assert.Equal(4, Tidy(new Vector2Int(0, 0), new Vector2Int(3, 3), true, open).Count);
             Assert.Null(Tidy(new Vector2Int(0, 0), new Vector2Int(5, 0), false, (c, r, dc, dr) => c + dc != 3));
             DungeonInstance d = Game.NewGame();
+            Assert.DoesNotContain(new Vector2Int(2, 8), (List<Vector2Int>)Game.Call("DungeonPath", 1, 8, 4, 8, false)); // the Old man's tile
             d.map.tileObstacles[5][3] = true;
             try
             {
