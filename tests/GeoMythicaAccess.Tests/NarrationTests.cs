@@ -61,6 +61,7 @@ namespace GeoMythicaAccess.Tests
         public void FightAndWorldAreNarrated()
         {
             Game.Fight();
+            Game.Frames(35); // past the enemy count, said a second after "Combat"
             Game.Mark();
             foreach (string k in new[] { "Escape", "Down", "Down", "Enter" }) Game.Press(k);
             Game.Frames(35);
