@@ -215,11 +215,15 @@ namespace GeoMythicaAccess.Example
         // The allies walk in a line behind the hero, each a tile behind the one ahead.
         static void Follow(CharacterInstance[] party)
         {
-            for (int i = 1; i < party.Length; i++)
-            {
-                float dx = party[i - 1].pos.x - party[i].pos.x, dy = party[i - 1].pos.y - party[i].pos.y, dist = (float)Math.Sqrt(dx * dx + dy * dy);
-                if (dist > 16f) party[i].pos = new Vector2(party[i].pos.x + dx * (dist - 16f) / dist, party[i].pos.y + dy * (dist - 16f) / dist);
-            }
+            for (int i = 1; i < party.Length; i++) Toward(party[i], party[i - 1].pos, 16f, float.MaxValue);
+        }
+
+        // Moves a straight toward a point, at most speed pixels, stopping keep pixels short of it; gives what is left to go.
+        static float Toward(IMovable a, Vector2 to, float keep, float speed)
+        {
+            float dx = to.x - a.pos.x, dy = to.y - a.pos.y, dist = (float)Math.Sqrt(dx * dx + dy * dy), s = Math.Min(dist - keep, speed);
+            if (s > 0f) a.pos = new Vector2(a.pos.x + dx / dist * s, a.pos.y + dy / dist * s);
+            return dist - keep - Math.Max(s, 0f);
         }
 
         // Confirm acts on the tile the hero faces: a chest or a person; else on a spot that holds the hero or the point in front.
@@ -284,10 +288,8 @@ namespace GeoMythicaAccess.Example
             foreach (CharacterInstance a in Gm.gameData.party)
             {
                 if (a.combatState != ActorInstance.CombatStates.MovingToDestination || a.destinationTile == null) continue;
-                Vector2 to = Util.ToPixelPos(a.destinationTile.Value);
-                float dx = to.x - a.pos.x, dy = to.y - a.pos.y, dist = (float)Math.Sqrt(dx * dx + dy * dy), s = Math.Min(dist, 80f * Dt * Time.timeScale);
-                if (dist > 0f) a.pos = new Vector2(a.pos.x + dx / dist * s, a.pos.y + dy / dist * s);
-                if (dist <= s) { a.ResetDestination(); a.combatState = ActorInstance.CombatStates.NotTakingAction; }
+                if (Toward(a, Util.ToPixelPos(a.destinationTile.Value), 0f, 80f * Dt * Time.timeScale) > 0f) continue;
+                a.ResetDestination(); a.combatState = ActorInstance.CombatStates.NotTakingAction;
             }
             bool taunted = pc.buffInstances.Exists(b => b.def != null && b.def.id == "TrashTalk");
             foreach (NpcInstance n in cc.npcs)
