@@ -270,7 +270,7 @@ namespace GeoMythicaAccess
             string n = sprite.ToLowerInvariant();
             // The first match wins, so the order matters: "snowrock" is snow, and "grasspath" is
             // grass.
-            if (n.Contains("snow") || n.Contains("tundra") || n.Contains("ice")) return "snow";
+            if (n.Contains("snow") || n.Contains("tundra") || n.StartsWith("ice")) return "snow";
             if (n.Contains("carpet") || n.StartsWith("rug") || n.StartsWith("mat")) return "carpet";
             if (n.Contains("grass") || n.Contains("plains") || n.Contains("forest") || n.Contains("fern")
                 || n.Contains("jungle") || n.Contains("flower") || n.Contains("herb") || n.Contains("hedge")

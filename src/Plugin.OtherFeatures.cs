@@ -433,9 +433,9 @@ namespace GeoMythicaAccess
                 if (now - scanTime < 3f && scanLines.Count > 0)
                 {
                     scanPage++;
-                    // Past the last page, the end is announced and paging restarts at page 0.
+                    // Past the last page, the end is announced and the next press reads page 0 again.
                     if (scanPage * 8 >= scanLines.Count)
-                    { scanPage = 0; Speak("End of list. " + scanLines.Count + " in all.", true, "scan"); scanTime = now; return; }
+                    { scanPage = -1; Speak("End of list. " + scanLines.Count + " in all.", true, "scan"); scanTime = now; return; }
                 }
                 else
                 {

@@ -694,6 +694,7 @@ namespace GeoMythicaAccess
                 if (gm.dungeon != null)
                 {
                     var p = gm.dungeon.GetPlayerCharacter();
+                    if (p == null) { Speak("Not in a game", true, "hotkey"); return; }
                     Speak(gm.dungeon.map.displayName + ", x " + TileCol(p.pos.x) + ", y " + TileRow(p.pos.y) + ", facing " + DirName(p.direction), true, "hotkey");
                 }
                 else if (gm.worldMap != null)
