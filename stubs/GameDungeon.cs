@@ -174,5 +174,5 @@ public class SimultaneousCommand : Command { public List<Script> scripts = new L
 
 public abstract class Condition { public abstract bool Check(DungeonInstance dungeon); }
 
-// The namespace that Plugin.7.cs imports. The plug-in takes no type from it (all the types it names are global), so it holds only this marker.
+// The namespace that Plugin.Sfx.cs imports. The plug-in takes no type from it (all the types it names are global), so it holds only this marker.
 namespace Aberialmyth.Dungeons { internal static class NamespaceMarker { } }
