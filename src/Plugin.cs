@@ -70,9 +70,9 @@ namespace GeoMythicaAccess
                         int have = gm.gameData.GetItemCount(n);
                         if (sm.state == ShopMenu.States.SelectQuantity)
                         {
-                            int q2 = GetF(sm, "selectedQuantity", 1);
+                            int qty = GetF(sm, "selectedQuantity", 1);
                             // Total is unit price times quantity, for example 3 at 12.5 is 37.5.
-                            name = (sm.isBuy ? "Buy " : "Sell ") + q2 + " " + n + ", total " + Money(curr, unit * q2);
+                            name = (sm.isBuy ? "Buy " : "Sell ") + qty + " " + n + ", total " + Money(curr, unit * qty);
                         }
                         else
                             name = n + ", " + (sm.isBuy ? "price " : "sells for ") + Money(curr, unit)
@@ -266,8 +266,8 @@ namespace GeoMythicaAccess
                 pendingMenu = null;
                 if (later == top)
                 {
-                    string now = Describe(later, false);
-                    if (now != null && now.Length > 0) Speak(now, true, "menu");
+                    string desc = Describe(later, false);
+                    if (desc != null && desc.Length > 0) Speak(desc, true, "menu");
                 }
             }
         }
@@ -366,61 +366,61 @@ namespace GeoMythicaAccess
                 else if (d.mode == DungeonInstance.DungeonModes.PostCombat) Speak("Combat over", false, "combat");
                 lastMode = d.mode;
             }
-            CombatController cc2 = d.combatController;
-            if (d.mode == DungeonInstance.DungeonModes.PostCombat && cc2 != null)
+            CombatController cc = d.combatController;
+            if (d.mode == DungeonInstance.DungeonModes.PostCombat && cc != null)
             {
-                int pi = cc2.currentPostCombatMessage;
+                int pi = cc.currentPostCombatMessage;
                 // Each post-combat message is read once per index change. Outside post-combat the
                 // index resets, so the next battle starts fresh.
                 if (pi != lastPostIdx)
                 {
                     lastPostIdx = pi;
-                    if (pi >= 0 && pi < cc2.postCombatMessages.Count)
+                    if (pi >= 0 && pi < cc.postCombatMessages.Count)
                     {
                         Log("post combat message " + pi);
-                        Say(cc2.postCombatMessages[pi].text, "dialogue:postcombat");
+                        Say(cc.postCombatMessages[pi].text, "dialogue:postcombat");
                     }
                 }
             }
             else lastPostIdx = -1;
-            if (cc2 != null && cc2.active)
+            if (cc != null && cc.active)
             {
-                if (cc2.state == CombatController.States.Menu)
+                if (cc.state == CombatController.States.Menu)
                 {
                     // The key is menu state, absolute item index and item count, so a change in
                     // any of them re-reads the item, as does a list that grows or shrinks under a
                     // still cursor. The key is cleared whenever the menu is not open, so returning
                     // to the same item still speaks.
-                    string key = cc2.menuState + "|" + (cc2.menuTop + cc2.menuSelection) + "|" + cc2.menuItems.Count;
+                    string key = cc.menuState + "|" + (cc.menuTop + cc.menuSelection) + "|" + cc.menuItems.Count;
                     if (key != lastCombatKey)
                     {
                         // Computed before lastCombatKey is overwritten. It is true when the menu
                         // state differs from the previous key's state. For example,
                         // "SelectSkill|3|5" after "Combat|0|4" is a reopen, so the state name is
                         // spoken first.
-                        bool reopen = !lastCombatKey.StartsWith(cc2.menuState + "|");
+                        bool reopen = !lastCombatKey.StartsWith(cc.menuState + "|");
                         lastCombatKey = key;
-                        int idx = cc2.menuTop + cc2.menuSelection;
+                        int idx = cc.menuTop + cc.menuSelection;
                         // If the index is out of range, only a reopen is announced, by state name
                         // alone.
-                        if (idx >= 0 && idx < cc2.menuItems.Count)
+                        if (idx >= 0 && idx < cc.menuItems.Count)
                         {
-                            var mi = cc2.menuItems[idx];
+                            var mi = cc.menuItems[idx];
                             string line = mi.text + (mi.gray ? ", unavailable" : string.Empty);
                             if (mi.tag is ActorInstance who) line += TargetRelPart(who) + ", HP " + who.hp + " of " + who.GetMaxHP();
                             if (!string.IsNullOrEmpty(mi.description)) line += ". " + mi.description;
-                            string pre = !reopen ? string.Empty : CombatStateName(cc2.menuState) + ". ";
+                            string pre = !reopen ? string.Empty : CombatStateName(cc.menuState) + ". ";
                             if (lastCombatState != CombatController.States.Menu) pre = "Command menu. " + pre;
                             Speak(pre + line, true, "combatmenu");
                         }
                         else if (reopen)
-                            Speak(CombatStateName(cc2.menuState), true, "combatmenu");
+                            Speak(CombatStateName(cc.menuState), true, "combatmenu");
                     }
                 }
                 else lastCombatKey = string.Empty;
                 // Must stay after the menu block, which compares against the previous frame's
                 // state to detect entering the menu.
-                lastCombatState = cc2.state;
+                lastCombatState = cc.state;
                 TextMeshProUGUI tutText = null;
                 if (gm.ui != null) tutText = gm.ui.tutorialMessageMenuText;
                 if (tutText != null)
@@ -520,10 +520,10 @@ namespace GeoMythicaAccess
             if (vk >= 0x30 && vk <= 0x39) return (KeyCode)((int)KeyCode.Alpha0 + (vk - 0x30));
             switch (vk)
             {
-                case 0x21: return KeyCode.PageUp;
-                case 0x22: return KeyCode.PageDown;
-                case 0x23: return KeyCode.End;
-                case 0x24: return KeyCode.Home;
+                case VK_PRIOR: return KeyCode.PageUp;
+                case VK_NEXT: return KeyCode.PageDown;
+                case VK_END: return KeyCode.End;
+                case VK_HOME: return KeyCode.Home;
                 default: return KeyCode.None;
             }
         }
@@ -561,8 +561,7 @@ namespace GeoMythicaAccess
             foreach (var vk in hotEdge)
             {
                 // With Alt held, only these four keys still act.
-                bool modOk = !(alt && vk != 0x47 && vk != 0x51 && vk != 0x52 && vk != 0x48);
-                if (!modOk) continue;
+                if (alt && vk != 0x47 && vk != 0x51 && vk != 0x52 && vk != 0x48) continue;
                 // A hotkey whose key the game binds is skipped and logged once per key. The number
                 // keys 1 to 3 are exempt and handled only outside menus and combat.
                 if ((vk < 0x31 || vk > 0x33) && gameKeys.Contains(VkToKeyCode(vk)))
@@ -579,11 +578,11 @@ namespace GeoMythicaAccess
         {
             switch (vk)
             {
-                case 0x22: if (shift) NavCategory(+1); else NavStep(+1); break;
-                case 0x21: if (shift) NavCategory(-1); else NavStep(-1); break;
+                case VK_NEXT: if (shift) NavCategory(+1); else NavStep(+1); break;
+                case VK_PRIOR: if (shift) NavCategory(-1); else NavStep(-1); break;
                 // Shift+Home walks in combat and navigates elsewhere.
-                case 0x24: if (shift) { if (InCombat()) CombatWalkKey(); else NavWalk(); } else NavRead(); break;
-                case 0x23: DoScan(); break;
+                case VK_HOME: if (shift) { if (InCombat()) CombatWalkKey(); else NavWalk(); } else NavRead(); break;
+                case VK_END: DoScan(); break;
                 case 0x43: DoCoords(); break;
                 case 0x4D: if (shift) DoMoney(); else DoMapName(); break;
                 case 0x50: DoPosition(); break;
@@ -634,7 +633,7 @@ namespace GeoMythicaAccess
                 case 0x59: DoEnemies(); break;
                 case 0x31: case 0x32: case 0x33:
                     // Party members are read by number only outside menus and combat, and only in
-                    // dungeon mode None. vk - 0x31 gives index 0 to 2.
+                    // the dungeon's walk mode. vk - 0x31 gives index 0 to 2.
                     if (gm == null || gm.gameData == null || TopMenu() != null || InCombat()) break;
                     if (gm.dungeon != null && gm.dungeon.mode != DungeonInstance.DungeonModes.Walk) break;
                     if (gm.dungeon != null && gm.dungeon.combatController != null && gm.dungeon.combatController.active) break;
@@ -669,8 +668,8 @@ namespace GeoMythicaAccess
 
         static bool PlayerTile(out int c, out int r, out Direction f)
         {
-            // Outputs are zeroed and the facing set to -1 whenever false is returned.
-            c = r = 0; f = (Direction)(-1);
+            // Outputs are zeroed and the facing set to None whenever false is returned.
+            c = r = 0; f = Direction.None;
             if (gm == null || gm.gameData == null) return false;
             if (gm.dungeon != null)
             {
