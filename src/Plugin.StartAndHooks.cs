@@ -154,7 +154,7 @@ namespace GeoMythicaAccess
         private static int stepR;
         private static Vector2 stepPos;
         private static float stepT;
-        private static int stepAlt2;
+        private static int stepPanAlt;
         private static int stepJumps;
         private static float bumpLastT;
         private static float bumpLastSound;
@@ -242,7 +242,7 @@ namespace GeoMythicaAccess
         /// Interrupts only when the previous speech came from a dialogue source, so stale dialogue
         /// is cut off by the next line, while other speech queues normally.
         /// </summary>
-        static void Say(string raw, string src) { bool d = lastSrc != null && lastSrc.StartsWith("dialogue"); Speak(raw, d, src); }
+        static void Say(string raw, string src) { Speak(raw, lastSrc != null && lastSrc.StartsWith("dialogue"), src); }
 
         void Awake()
         {
@@ -254,15 +254,15 @@ namespace GeoMythicaAccess
             Log("Unity " + Application.unityVersion + ", game version " + Application.version + ", plugin dir " + pluginDir);
 
             string gameDir = Path.GetDirectoryName(Application.dataPath);
-            string gmDir = Path.Combine(gameDir, "nvdaControllerClient64.dll");
-            string dir = Path.Combine(pluginDir, "nvdaControllerClient64.dll");
+            string gameDll = Path.Combine(gameDir, "nvdaControllerClient64.dll");
+            string pluginDll = Path.Combine(pluginDir, "nvdaControllerClient64.dll");
             // The game folder is tried before the plugin folder; the first copy that loads wins
             // and the loop stops.
-            foreach (var d in new[] { gmDir, dir })
+            foreach (var path in new[] { gameDll, pluginDll })
             {
-                if (!File.Exists(d)) { Log("nvda dll not at " + d); continue; }
-                IntPtr h = LoadLibraryW(d);
-                Log("LoadLibrary " + d + " -> " + (h == IntPtr.Zero ? "FAILED err " + Marshal.GetLastWin32Error() : "ok"));
+                if (!File.Exists(path)) { Log("nvda dll not at " + path); continue; }
+                IntPtr h = LoadLibraryW(path);
+                Log("LoadLibrary " + path + " -> " + (h == IntPtr.Zero ? "FAILED err " + Marshal.GetLastWin32Error() : "ok"));
                 if (h != IntPtr.Zero) { nvdaLoaded = true; break; }
             }
             // The extern call is bound lazily, so if no DLL was loaded this throws here and
@@ -345,11 +345,10 @@ namespace GeoMythicaAccess
             }
             catch (Exception e) { LogOnce("patch " + label, e.ToString()); return false; }
         }
-        static void P(Type t, string method, string postfix)
+        static void PatchPostfix(Type t, string method, string postfix)
         {
             if (t == null) return;
-            MethodBase m = AccessTools.Method(t, method);
-            PatchM(m, postfix, t.Name + "." + method);
+            PatchM(AccessTools.Method(t, method), postfix, t.Name + "." + method);
         }
         void InstallPatches()
         {
@@ -357,57 +356,57 @@ namespace GeoMythicaAccess
             var asm = typeof(GameMaster).Assembly;
             // GetTypes can fail partway; the partial array from the exception is used for the
             // count instead.
-            int tn = 0; try { tn = asm.GetTypes().Length; } catch (ReflectionTypeLoadException e) { tn = e.Types.Length; }
+            int typeCount = 0; try { typeCount = asm.GetTypes().Length; } catch (ReflectionTypeLoadException e) { typeCount = e.Types.Length; }
             // The count is compared with a fixed expected value only to warn in the log; patching
             // goes ahead either way.
-            Log("Assembly-CSharp type count " + tn + (tn != 511 ? " (WARNING: expected 511, game may have been updated)" : " (expected 511)"));
-            P(typeof(MessageCommand), "Start", "MessagePost");
-            P(typeof(MultiMessageCommand), "Start", "MessagePost");
-            P(typeof(DungeonInstance), "OpenChest", "ChestPost");
-            P(typeof(ShowTextOverlayCommand), "Start", "OverlayPost");
-            P(typeof(ShowSceneCommand), "Start", "ScenePost");
-            P(typeof(GameMaster), "StartTitleScreen", "TitlePost");
-            P(typeof(GameMaster), "StartDungeon", "StartDungeonPost");
-            P(typeof(GameMaster), "RestoreDungeon", "RestoreDungeonPost");
-            P(typeof(GameMaster), "StartWorldMap", "StartWorldMapPost");
-            P(typeof(GameMaster), "ShowQuery", "QueryPost");
-            P(typeof(GameMaster), "ShowBigQuery", "BigQueryPost");
+            Log("Assembly-CSharp type count " + typeCount + (typeCount != 511 ? " (WARNING: expected 511, game may have been updated)" : " (expected 511)"));
+            PatchPostfix(typeof(MessageCommand), "Start", "MessagePost");
+            PatchPostfix(typeof(MultiMessageCommand), "Start", "MessagePost");
+            PatchPostfix(typeof(DungeonInstance), "OpenChest", "ChestPost");
+            PatchPostfix(typeof(ShowTextOverlayCommand), "Start", "OverlayPost");
+            PatchPostfix(typeof(ShowSceneCommand), "Start", "ScenePost");
+            PatchPostfix(typeof(GameMaster), "StartTitleScreen", "TitlePost");
+            PatchPostfix(typeof(GameMaster), "StartDungeon", "StartDungeonPost");
+            PatchPostfix(typeof(GameMaster), "RestoreDungeon", "RestoreDungeonPost");
+            PatchPostfix(typeof(GameMaster), "StartWorldMap", "StartWorldMapPost");
+            PatchPostfix(typeof(GameMaster), "ShowQuery", "QueryPost");
+            PatchPostfix(typeof(GameMaster), "ShowBigQuery", "BigQueryPost");
             // Patches the first public constructor only; CrawlPost then reads the lines field the
             // constructor has filled.
             try { ConstructorInfo ci = typeof(TextCrawlMenu).GetConstructors()[0]; harmony.Patch(ci, null, new HarmonyMethod(typeof(Plugin).GetMethod("CrawlPost", BindingFlags.Static | BindingFlags.Public))); Log("patched TextCrawlMenu..ctor"); }
             catch (Exception e) { LogOnce("crawl", e.ToString()); }
 
             // Key presses on every menu.
-            string[] md = new[] { "OnUpKey", "OnDownKey", "OnLeftKey", "OnRightKey", "OnConfirm", "OnCancel" };
-            int mc = 0, mp = 0;
-            Type[] lside;
+            string[] keyMethods = new[] { "OnUpKey", "OnDownKey", "OnLeftKey", "OnRightKey", "OnConfirm", "OnCancel" };
+            int menuTypes = 0, keyHooks = 0;
+            Type[] allTypes;
             // Types that failed to load come back as null entries in the partial array, hence the
             // null check below.
-            try { lside = asm.GetTypes(); } catch (ReflectionTypeLoadException e) { lside = e.Types; }
-            foreach (Type t in lside)
+            try { allTypes = asm.GetTypes(); } catch (ReflectionTypeLoadException e) { allTypes = e.Types; }
+            foreach (Type t in allTypes)
             {
                 if (t == null || !t.IsSubclassOf(typeof(MenuModel))) continue;
-                mc++;
-                foreach (string k in md)
+                menuTypes++;
+                foreach (string keyMethod in keyMethods)
                 {
                     try
                     {
                         // DeclaredOnly patches each override where it is declared; inherited
                         // methods are patched on the type that declares them, so one method is
                         // never patched twice through subclasses.
-                        MethodInfo m = t.GetMethod(k, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly);
+                        MethodInfo m = t.GetMethod(keyMethod, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly);
                         // Only parameterless overloads are hooked, because MenuKeyPost takes no
                         // game arguments. MenuKeyPre takes the keys away from the game while the
                         // settings menu or the update question is open.
                         if (m == null || m.GetParameters().Length != 0) continue;
                         harmony.Patch(m, new HarmonyMethod(typeof(Plugin).GetMethod("MenuKeyPre", BindingFlags.Static | BindingFlags.Public)),
                             new HarmonyMethod(typeof(Plugin).GetMethod("MenuKeyPost", BindingFlags.Static | BindingFlags.Public)));
-                        mp++;
+                        keyHooks++;
                     }
-                    catch (Exception e) { LogOnce("menu " + t.Name + k, e.Message); }
+                    catch (Exception e) { LogOnce("menu " + t.Name + keyMethod, e.Message); }
                 }
             }
-            Log("menu patches: " + mc + " MenuModel types, " + mp + " key hooks");
+            Log("menu patches: " + menuTypes + " MenuModel types, " + keyHooks + " key hooks");
             try
             {
                 MethodInfo ga = typeof(Rewired.Player).GetMethod("GetAxisRaw", new Type[] { typeof(string) });
@@ -438,21 +437,21 @@ namespace GeoMythicaAccess
             {
                 // Hit and swing sounds: enemy HPs are taken before the player's action and
                 // compared after it.
-                MethodInfo ex = AccessTools.Method(typeof(Spell), "Execute", new Type[] { typeof(ActorInstance) });
-                if (ex == null) Log("Spell.Execute not found");
+                MethodInfo execute = AccessTools.Method(typeof(Spell), "Execute", new Type[] { typeof(ActorInstance) });
+                if (execute == null) Log("Spell.Execute not found");
                 else
                 {
-                    harmony.Patch(ex, new HarmonyMethod(typeof(Plugin).GetMethod("ExecPre", BindingFlags.Static | BindingFlags.Public)),
+                    harmony.Patch(execute, new HarmonyMethod(typeof(Plugin).GetMethod("ExecPre", BindingFlags.Static | BindingFlags.Public)),
                         new HarmonyMethod(typeof(Plugin).GetMethod("ExecPost", BindingFlags.Static | BindingFlags.Public)));
                     Log("patched Spell.Execute (hits)");
                 }
             }
             catch (Exception e) { LogOnce("hit patch", e.ToString()); }
-            P(typeof(CombatController), "OnActorDefeated", "KillPost");
+            PatchPostfix(typeof(CombatController), "OnActorDefeated", "KillPost");
             // Easier fights.
-            P(typeof(NpcInstance), "GetMoveSpeed", "EasySpeedPost");
-            P(typeof(NpcInstance), "GetAttackInterval", "EasyAttackPost");
-            P(typeof(Spell), "GetBuff", "EasyTauntPost");
+            PatchPostfix(typeof(NpcInstance), "GetMoveSpeed", "EasySpeedPost");
+            PatchPostfix(typeof(NpcInstance), "GetAttackInterval", "EasyAttackPost");
+            PatchPostfix(typeof(Spell), "GetBuff", "EasyTauntPost");
             try { harmony.Patch(AccessTools.Method(typeof(ActorInstance), "TakeDamage"), new HarmonyMethod(typeof(Plugin).GetMethod("EasyDamagePre", BindingFlags.Static | BindingFlags.Public))); Log("patched ActorInstance.TakeDamage (easier fights)"); }
             catch (Exception e) { LogOnce("damage patch", e.ToString()); }
             try

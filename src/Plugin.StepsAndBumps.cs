@@ -28,12 +28,12 @@ namespace GeoMythicaAccess
             int pid = 0;
             try
             {
-                string ext = UpdPath("Update Temp");
-                Directory.CreateDirectory(ext);
+                string tempDir = UpdPath("Update Temp");
+                Directory.CreateDirectory(tempDir);
                 // The updater runs from a copy in Update Temp, so the running process is not
                 // a11y_updater.exe itself.
-                string run = Path.Combine(ext, "a11y_updater_run.exe");
-                File.Copy(UpdPath("a11y_updater.exe"), run, true);
+                string updaterCopy = Path.Combine(tempDir, "a11y_updater_run.exe");
+                File.Copy(UpdPath("a11y_updater.exe"), updaterCopy, true);
                 string changes; updOffer.TryGetValue("changelog", out changes);
                 // The changelog argument is only added when there is text. The updater gets this
                 // process id and the game exe name.
@@ -44,7 +44,7 @@ namespace GeoMythicaAccess
                     " --pid " + System.Diagnostics.Process.GetCurrentProcess().Id + " --wait-exe \"Geo Mythica.exe\"";
                 //  Grant the updater foreground permission BEFORE it starts
                 AllowSetForegroundWindow(-1);
-                pid = Spawn(run, args, true, false);
+                pid = Spawn(updaterCopy, args, true, false);
                 if (pid > 0) Log("UPDATE AllowSetForegroundWindow(" + pid + ") = " + AllowSetForegroundWindow(pid));
             }
             catch (Exception ex)
@@ -326,7 +326,7 @@ namespace GeoMythicaAccess
                     stepT = now;
                     string spr = SpriteAt(d.map.tileSprites, c, r);
                     // Pan alternates between -0.12 and +0.12 on each step.
-                    Sfx.Step(SurfaceOf(spr), p.isRunning, ((stepAlt2++ & 1) != 0) ? 0.12f : -0.12f, c + "," + r + " " + spr);
+                    Sfx.Step(SurfaceOf(spr), p.isRunning, ((stepPanAlt++ & 1) != 0) ? 0.12f : -0.12f, c + "," + r + " " + spr);
                 }
                 else if (gm.worldMap != null)
                 {
@@ -343,7 +343,7 @@ namespace GeoMythicaAccess
                     if (now - stepT < 0.085f) return;
                     stepT = now;
                     string spr = SpriteAt(m.def.tileSprites, c, r);
-                    Sfx.Step(SurfaceOf(spr), false, ((stepAlt2++ & 1) != 0) ? 0.12f : -0.12f, c + "," + r + " " + spr);
+                    Sfx.Step(SurfaceOf(spr), false, ((stepPanAlt++ & 1) != 0) ? 0.12f : -0.12f, c + "," + r + " " + spr);
                 }
                 else { stepMap = null; }
             }
@@ -479,20 +479,20 @@ namespace GeoMythicaAccess
             if (Math.Abs(v) >= 0.35f && Math.Sign(p.velocity.y) == Math.Sign(v)) dirs.Add(v > 0 ? Direction.North : Direction.South);
             if (dirs.Count == 0) return;
 
-            int w = p.GetColliderWidth(), hh = p.GetColliderHeight();
+            int colW = p.GetColliderWidth(), colH = p.GetColliderHeight();
             foreach (Direction dir in dirs)
             {
                 float x = p.pos.x, y = p.pos.y;
-                float hw = w / 2f, hhh = hh / 2f;
+                float halfW = colW / 2f, halfH = colH / 2f;
                 Vector2[] probes;
                 switch (dir)
                 {
                     // Three probes sit 2 units past the collider edge: the centre and both sides,
                     // each inset by 3.
-                    case Direction.East:  probes = new Vector2[] { new Vector2(x + hw + 2f, y), new Vector2(x + hw + 2f, y + hhh - 3f), new Vector2(x + hw + 2f, y - hhh + 3f) }; break;
-                    case Direction.West:  probes = new Vector2[] { new Vector2(x - hw - 2f, y), new Vector2(x - hw - 2f, y + hhh - 3f), new Vector2(x - hw - 2f, y - hhh + 3f) }; break;
-                    case Direction.North: probes = new Vector2[] { new Vector2(x, y + hhh + 2f), new Vector2(x - hw + 3f, y + hhh + 2f), new Vector2(x + hw - 3f, y + hhh + 2f) }; break;
-                    default:              probes = new Vector2[] { new Vector2(x, y - hhh - 2f), new Vector2(x - hw + 3f, y - hhh - 2f), new Vector2(x + hw - 3f, y - hhh - 2f) }; break;
+                    case Direction.East:  probes = new Vector2[] { new Vector2(x + halfW + 2f, y), new Vector2(x + halfW + 2f, y + halfH - 3f), new Vector2(x + halfW + 2f, y - halfH + 3f) }; break;
+                    case Direction.West:  probes = new Vector2[] { new Vector2(x - halfW - 2f, y), new Vector2(x - halfW - 2f, y + halfH - 3f), new Vector2(x - halfW - 2f, y - halfH + 3f) }; break;
+                    case Direction.North: probes = new Vector2[] { new Vector2(x, y + halfH + 2f), new Vector2(x - halfW + 3f, y + halfH + 2f), new Vector2(x + halfW - 3f, y + halfH + 2f) }; break;
+                    default:              probes = new Vector2[] { new Vector2(x, y - halfH - 2f), new Vector2(x - halfW + 3f, y - halfH - 2f), new Vector2(x + halfW - 3f, y - halfH - 2f) }; break;
                 }
                 float pan = 0f;
                 if (dir == Direction.East) pan = 0.6f; else if (dir == Direction.West) pan = -0.6f;
