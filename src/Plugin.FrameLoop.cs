@@ -136,9 +136,9 @@ namespace GeoMythicaAccess
                 // plain obstacles are then passed over.
                 if (!dungeon.map.tileObstacles[p[0]][p[1]] && !dungeon.map.tileTopObstacles[p[0]][p[1]] &&
                     !dungeon.map.tileBottomObstacles[p[0]][p[1]]) continue;
-                string fT = FriendlyTile(dungeon.map.tileSprites[p[0]][p[1]]);
-                if (fT == "wall" || fT == "obstacle") continue;
-                floorText = fT;
+                string tileName = FriendlyTile(dungeon.map.tileSprites[p[0]][p[1]]);
+                if (tileName == "wall" || tileName == "obstacle") continue;
+                floorText = tileName;
                 break;
             }
             string label = info.kind ?? ((floorText == null) ? "Interactive spot" : char.ToUpperInvariant(floorText[0]) + floorText.Substring(1));

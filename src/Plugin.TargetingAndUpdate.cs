@@ -87,7 +87,7 @@ namespace GeoMythicaAccess
         {
             try
             {
-                List<string> now = new List<string>();
+                List<string> downKeys = new List<string>();
                 // Keyboard names go through LogKeyName, so keys outside logKeys log as "(other
                 // key)".
                 Controller[] attached = new Controller[] { ReInput.controllers.Keyboard };
@@ -95,17 +95,17 @@ namespace GeoMythicaAccess
                 {
                     if (kb == null || !kb.GetAnyButton()) continue;
                     foreach (ControllerPollingInfo info in kb.PollForAllButtons())
-                        now.Add(LogKeyName(info.elementIdentifierName));
+                        downKeys.Add(LogKeyName(info.elementIdentifierName));
                 }
                 foreach (Joystick js in ReInput.controllers.Joysticks)
                 {
                     if (!js.GetAnyButton()) continue;
                     foreach (ControllerPollingInfo info in js.PollForAllButtons())
-                        now.Add("pad:" + info.elementIdentifierName);
+                        downKeys.Add("pad:" + info.elementIdentifierName);
                 }
                 // Sorting makes a combination log the same whatever the poll order.
-                now.Sort();
-                string combo = string.Join("+", now.ToArray());
+                downKeys.Sort();
+                string combo = string.Join("+", downKeys.ToArray());
                 // Only changes are logged, so a release shows once as "(none)".
                 if (combo == lastKeyLog) return;
                 lastKeyLog = combo;
@@ -243,8 +243,7 @@ namespace GeoMythicaAccess
 
         private static string ShortName(ActorInstance a)
         {
-            string n = a.GetCombatName();
-            return n.Replace("-", " ");
+            return a.GetCombatName().Replace("-", " ");
         }
 
         private static string ShortLine(CharacterInstance p, ActorInstance t)
@@ -409,7 +408,7 @@ namespace GeoMythicaAccess
                     return;
                 }
                 float now = Time.realtimeSinceStartup;
-                // Everything below, announcements and beacon included, runs only in the Starting
+                // Everything below, announcements and beacon included, runs only in the None
                 // state.
                 if (gm.dungeon.combatController.state != CombatController.States.None) return;
                 bool tgtExplicit;

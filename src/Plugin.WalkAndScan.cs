@@ -170,8 +170,8 @@ namespace GeoMythicaAccess
                 NearestTile(t, pc, pr, out gx, out gy);
                 if (gx == pc && gy == pr) { Speak("You are already at " + t.label, true, "nav"); return; }
                 // Not while a script runs or outside the normal walking mode.
-                if (gm.dungeon != null && (gm.dungeon.currentScript != null || gm.dungeon.mode != 0)) { Speak("Not now", true, "nav"); return; }
-                if (gm.worldMap != null && gm.worldMap.mode != 0) { Speak("Not now", true, "nav"); return; }
+                if (gm.dungeon != null && (gm.dungeon.currentScript != null || gm.dungeon.mode != DungeonInstance.DungeonModes.Walk)) { Speak("Not now", true, "nav"); return; }
+                if (gm.worldMap != null && gm.worldMap.mode != WorldMapInstance.WorldMapModes.Walk) { Speak("Not now", true, "nav"); return; }
                 // PathTo's route starts at the hero's own tile, so a usable route needs at least
                 // two entries.
                 List<Vector2Int> path = PathTo(t, pc, pr);
@@ -239,8 +239,7 @@ namespace GeoMythicaAccess
             // overworld: discrete tiles, advance when the avatar's tile is on the list
             if (w.world)
             {
-                var map2 = gm.worldMap;
-                if (map2.mode != 0) { StopWalk("Stopped", true); return; }
+                if (gm.worldMap.mode != WorldMapInstance.WorldMapModes.Walk) { StopWalk("Stopped", true); return; }
                 int wx = gm.gameData.currentWorldMapTileX, wy = gm.gameData.currentWorldMapTileY;
                 // The search runs forward from the current leg and the last match wins. Skipping
                 // ahead counts as progress, and the index never moves backwards.
@@ -279,30 +278,30 @@ namespace GeoMythicaAccess
             // A script that starts during a walk to an exit ends the walk without speech. For
             // other targets "Stopped" is spoken.
             if (dg.currentScript != null) { StopWalk("Stopped", w.target == null || w.target.cat != "exits"); return; }
-            if (dg.mode != 0) { StopWalk(dg.mode == DungeonInstance.DungeonModes.Combat ? "Stopped, combat" : "Stopped", true); return; }
+            if (dg.mode != DungeonInstance.DungeonModes.Walk) { StopWalk(dg.mode == DungeonInstance.DungeonModes.Combat ? "Stopped, combat" : "Stopped", true); return; }
             var pc = dg.GetPlayerCharacter();
             if (w.bumping)
             {
                 if (now > w.bumpUntil) { w.bumping = false; ArriveWalk(w); }
                 return;
             }
-            int px = TileCol(pc.pos.x), ptr = TileRow(pc.pos.y);
+            int pcol = TileCol(pc.pos.x), prow = TileRow(pc.pos.y);
             for (int i = w.idx; i < w.path.Count; i++)   // leg to leg, never backwards
-                if (w.path[i].x == px && w.path[i].y == ptr) w.idx = i + 1;
-            // Arrival is either past the last leg, or on the last leg within 3 px of that tile's
+                if (w.path[i].x == pcol && w.path[i].y == prow) w.idx = i + 1;
+            // Arrival is either past the last leg, or on the last leg within 3 pcol of that tile's
             // pixel position.
             if (w.idx >= w.path.Count || (w.idx == w.path.Count - 1 && Vector2.Distance(TilePix(w.path[w.idx]), pc.pos) < 3f))
             {
                 if (w.solid && w.target != null)   // step toward it
                 {
                     int tx, ty;
-                    NearestTile(w.target, px, ptr, out tx, out ty);
-                    int sx = Math.Sign(tx - px), sy = Math.Sign(ty - ptr);
+                    NearestTile(w.target, pcol, prow, out tx, out ty);
+                    int sx = Math.Sign(tx - pcol), sy = Math.Sign(ty - prow);
                     if (sx != 0 && sy != 0)
                     {
                         // In a dungeon the larger axis is kept for a diagonal nudge. Ties go
                         // horizontal.
-                        if (Math.Abs(tx - px) >= Math.Abs(ty - ptr)) sy = 0; else sx = 0;
+                        if (Math.Abs(tx - pcol) >= Math.Abs(ty - prow)) sy = 0; else sx = 0;
                     }
                     w.bump = new Vector2(sx, sy == 0 ? 0f : -sy);
                     w.bumping = true;
@@ -313,10 +312,10 @@ namespace GeoMythicaAccess
                 ArriveWalk(w);
                 return;
             }
-            // Progress means moving more than 0.4 px since the last recorded spot. After 1.2 s
+            // Progress means moving more than 0.4 pcol since the last recorded spot. After 1.2 s
             // without it, a new route is tried.
             if ((pc.pos - w.lastPos).magnitude > 0.4f) { w.lastPos = pc.pos; w.lastMoveT = now; }
-            else if (now - w.lastMoveT > 1.2f && !Repath(w, px, ptr)) StopWalk("Stopped, blocked", true);
+            else if (now - w.lastMoveT > 1.2f && !Repath(w, pcol, prow)) StopWalk("Stopped, blocked", true);
         }
 
         // up to two new routes from where you are when walking stalls
@@ -342,12 +341,12 @@ namespace GeoMythicaAccess
         {
             string label = w.label;
             bool solid = w.solid;
-            // -1 stands for no required facing, and then no Confirm hint is added.
-            Direction f = w.target == null ? (Direction)(-1) : w.target.face;
+            // None stands for no required facing, and then no Confirm hint is added.
+            Direction f = w.target == null ? Direction.None : w.target.face;
             // Nothing is spoken on stopping here, so only the arrival message is heard.
             StopWalk("Arrived", false);
             Speak((solid ? "Next to " + label : "Arrived at " + label)
-                + (f == (Direction)(-1) ? string.Empty : ". Face " + DirName(f) + " and press Confirm."), true, "nav");
+                + (f == Direction.None ? string.Empty : ". Face " + DirName(f) + " and press Confirm."), true, "nav");
         }
 
         // The name the game shows for a level path, read from the displayName
@@ -550,7 +549,7 @@ namespace GeoMythicaAccess
                 int c0 = TileCol(hs.rect.xMin), c1 = TileCol(hs.rect.xMax - 1);
                 int r0 = TileRow(hs.rect.yMax - 1), r1 = TileRow(hs.rect.yMin);
                 AddEnt(list, cat, label, false, c0, r0, c1, r1);
-                if (hs.confirmRequired && hs.directionRequired != (Direction)(-1))
+                if (hs.confirmRequired && hs.directionRequired != Direction.None)
                     list[list.Count - 1].face = hs.directionRequired;
             }
         }
@@ -623,10 +622,10 @@ namespace GeoMythicaAccess
                     if (!Visible(t, t.name)) continue;
                     spoke += Consider(t.GetInstanceID(), t.text, now, spoke, t.name);
                 }
-                var texts2 = FindObjectsOfType<TMPro.TMP_Text>();
-                for (int i = 0; i < texts2.Length; i++)
+                var tmpTexts = FindObjectsOfType<TMPro.TMP_Text>();
+                for (int i = 0; i < tmpTexts.Length; i++)
                 {
-                    TMPro.TMP_Text t = texts2[i];
+                    TMPro.TMP_Text t = tmpTexts[i];
                     if (t == null || !t.isActiveAndEnabled) continue;
                     if (!Visible(t, t.name)) continue;
                     spoke += Consider(t.GetInstanceID(), t.text, now, spoke, t.name);
