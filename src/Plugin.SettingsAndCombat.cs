@@ -56,11 +56,11 @@ public partial class Plugin
                 if (pc == null || pc != c.player || gm.dungeon.mode != DungeonInstance.DungeonModes.Combat) { StopCWalk("Stopped", false); return; }
                 // arrow keys 37..40: a fresh press takes control back from the walk
                 for (int vk = 37; vk <= 40; vk++) {
-                    bool rd = Down(vk);
+                    bool down = Down(vk);
                     // Keys held when the walk began sit in ignoreKeys until they are released.
                     // After release a new press of that arrow stops the walk, but simply holding
                     // it on does not.
-                    if (!rd) c.ignoreKeys.Remove(vk);
+                    if (!down) c.ignoreKeys.Remove(vk);
                     else if (!c.ignoreKeys.Contains(vk)) { StopCWalk("Stopped", true); return; }
                 }
                 // steering input is rebuilt every tick
@@ -186,43 +186,43 @@ public partial class Plugin
         }
 
         private static void BuildSetItems() {
-            var L = new List<SetItem>();
+            var items = new List<SetItem>();
             // A toggle ignores the direction and simply flips.
-            Action<string, Func<bool>, Action<bool>> T = (n, g, s) => L.Add(new SetItem {
+            Action<string, Func<bool>, Action<bool>> AddToggle = (n, g, s) => items.Add(new SetItem {
                 name = n, get = () => OnOff(g()), change = _ => s(!g()) });
             // Non-percent values are spoken with invariant culture, so 2.5 reads "2.5" and 1 reads
             // "1.0".
-            Action<string, Func<float>, Action<float>, float, float, float, bool> V = (n, g, s, step, lo, hi, pct) =>
-                L.Add(new SetItem { name = n,
+            Action<string, Func<float>, Action<float>, float, float, float, bool> AddValue = (n, g, s, step, lo, hi, pct) =>
+                items.Add(new SetItem { name = n,
                     get = () => pct ? Pct(g()) : g().ToString("0.0#", System.Globalization.CultureInfo.InvariantCulture),
                     change = d => s(Step(g(), d, step, lo, hi)) });
 
-            T("Easier fights", () => Sfx.easyOn, v => Sfx.easyOn = v);
-            T("Ally retreat, easier fights only", () => Sfx.allyRetreat, v => Sfx.allyRetreat = v);
-            T("Protect ally warning", () => Sfx.escortOn, v => Sfx.escortOn = v);
-            T("T walks to the target", () => Sfx.tWalkOn, v => Sfx.tWalkOn = v);
-            T("Combat auto walk", () => Sfx.combatWalkOn, v => Sfx.combatWalkOn = v);
-            T("Keep walking to the next enemy", () => Sfx.combatWalkChain, v => Sfx.combatWalkChain = v);
-            T("Hit sounds", () => Sfx.hitOn, v => Sfx.hitOn = v);
-            T("Target beacon", () => Sfx.beaconOn, v => Sfx.beaconOn = v);
-            T("Speak target changes", () => Sfx.speakTargets, v => Sfx.speakTargets = v);
-            T("Skill speech", () => Sfx.speakSkills, v => Sfx.speakSkills = v);
-            T("Footsteps", () => Sfx.stepsOn, v => Sfx.stepsOn = v);
-            T("Bump sounds", () => Sfx.bumpsOn, v => Sfx.bumpsOn = v);
-            T("Name bumped objects", () => Sfx.speakBumps, v => Sfx.speakBumps = v);
+            AddToggle("Easier fights", () => Sfx.easyOn, v => Sfx.easyOn = v);
+            AddToggle("Ally retreat, easier fights only", () => Sfx.allyRetreat, v => Sfx.allyRetreat = v);
+            AddToggle("Protect ally warning", () => Sfx.escortOn, v => Sfx.escortOn = v);
+            AddToggle("AddToggle walks to the target", () => Sfx.tWalkOn, v => Sfx.tWalkOn = v);
+            AddToggle("Combat auto walk", () => Sfx.combatWalkOn, v => Sfx.combatWalkOn = v);
+            AddToggle("Keep walking to the next enemy", () => Sfx.combatWalkChain, v => Sfx.combatWalkChain = v);
+            AddToggle("Hit sounds", () => Sfx.hitOn, v => Sfx.hitOn = v);
+            AddToggle("Target beacon", () => Sfx.beaconOn, v => Sfx.beaconOn = v);
+            AddToggle("Speak target changes", () => Sfx.speakTargets, v => Sfx.speakTargets = v);
+            AddToggle("Skill speech", () => Sfx.speakSkills, v => Sfx.speakSkills = v);
+            AddToggle("Footsteps", () => Sfx.stepsOn, v => Sfx.stepsOn = v);
+            AddToggle("Bump sounds", () => Sfx.bumpsOn, v => Sfx.bumpsOn = v);
+            AddToggle("Name bumped objects", () => Sfx.speakBumps, v => Sfx.speakBumps = v);
 
-            V("Master volume", () => Sfx.master, v => Sfx.master = v, 0.1f, 0, 1, true);
-            V("Footstep volume", () => Sfx.stepVol, v => Sfx.stepVol = v, 0.1f, 0, 1, true);
-            V("Bump volume", () => Sfx.bumpVol, v => Sfx.bumpVol = v, 0.1f, 0, 1, true);
-            V("Beacon volume", () => Sfx.beaconVol, v => Sfx.beaconVol = v, 0.1f, 0, 1, true);
-            V("Protect warning volume", () => Sfx.escortVol, v => Sfx.escortVol = v, 0.1f, 0, 1, true);
-            V("Hit sound volume", () => Sfx.hitVol, v => Sfx.hitVol = v, 0.1f, 0, 1, true);
-            V("Easier fights, enemy speed", () => Sfx.easySpeed, v => Sfx.easySpeed = v, 0.1f, 0.2f, 1, true);
-            V("Easier fights, damage you take", () => Sfx.easyDamage, v => Sfx.easyDamage = v, 0.05f, 0, 1, true);
-            V("Easier fights, enemy attacks slower by", () => Sfx.easyAttack, v => Sfx.easyAttack = v, 0.5f, 1, 4, false);
-            V("Easier fights, Trash Talk length times", () => Sfx.easyTaunt, v => Sfx.easyTaunt = v, 0.5f, 1, 5, false);
+            AddValue("Master volume", () => Sfx.master, v => Sfx.master = v, 0.1f, 0, 1, true);
+            AddValue("Footstep volume", () => Sfx.stepVol, v => Sfx.stepVol = v, 0.1f, 0, 1, true);
+            AddValue("Bump volume", () => Sfx.bumpVol, v => Sfx.bumpVol = v, 0.1f, 0, 1, true);
+            AddValue("Beacon volume", () => Sfx.beaconVol, v => Sfx.beaconVol = v, 0.1f, 0, 1, true);
+            AddValue("Protect warning volume", () => Sfx.escortVol, v => Sfx.escortVol = v, 0.1f, 0, 1, true);
+            AddValue("Hit sound volume", () => Sfx.hitVol, v => Sfx.hitVol = v, 0.1f, 0, 1, true);
+            AddValue("Easier fights, enemy speed", () => Sfx.easySpeed, v => Sfx.easySpeed = v, 0.1f, 0.2f, 1, true);
+            AddValue("Easier fights, damage you take", () => Sfx.easyDamage, v => Sfx.easyDamage = v, 0.05f, 0, 1, true);
+            AddValue("Easier fights, enemy attacks slower by", () => Sfx.easyAttack, v => Sfx.easyAttack = v, 0.5f, 1, 4, false);
+            AddValue("Easier fights, Trash Talk length times", () => Sfx.easyTaunt, v => Sfx.easyTaunt = v, 0.5f, 1, 5, false);
 
-            setItems = L;
+            setItems = items;
         }
 
         private static void SetSpeak(bool withTitle) {
@@ -275,14 +275,14 @@ public partial class Plugin
                     return;
                 }
                 if (!Application.isFocused) return;
-                bool wantOpen = Down(112); // F1
+                bool f1Down = Down(112); // F1
                 // Opening is edge-triggered: it needs F1 down now and up on the last tick.
-                setDown.TryGetValue(112, out bool wasOpen);
+                setDown.TryGetValue(112, out bool f1WasDown);
                 if (!setOpen) {
-                    setDown[112] = wantOpen;
+                    setDown[112] = f1Down;
                     // Ctrl+F1 and Alt+F1 never open the menu, and it won't open while an update
                     // prompt is asking.
-                    if (wantOpen && !wasOpen && !UpdAsking && !Down(17) && !Down(18) && gm != null && Sfx.ready) SetOpenMenu(); // 17 Ctrl, 18 Alt
+                    if (f1Down && !f1WasDown && !UpdAsking && !Down(17) && !Down(18) && gm != null && Sfx.ready) SetOpenMenu(); // 17 Ctrl, 18 Alt
                     return;
                 }
                 // The pause is re-forced every tick in case anything else changes timeScale.
@@ -384,8 +384,8 @@ public partial class Plugin
                     if (dist == float.MaxValue) continue;
                     Vector2Int here = Util.ToCombatTile(ally.pos);
                     Vector2Int best = here;
-                    float bestSafety = float.MinValue;
-                    float herePx = Safety(here, walkers);
+                    float bestScore = float.MinValue;
+                    float hereSafety = Safety(here, walkers);
                     for (int dx = -5; dx <= 5; dx++)
                         for (int dy = -5; dy <= 5; dy++) {
                             int ring = Math.Abs(dx) + Math.Abs(dy);
@@ -396,7 +396,7 @@ public partial class Plugin
                             float safety = Safety(tile, walkers);
                             // A tile must be at least 1.5 tiles farther from the nearest walker
                             // than the current tile.
-                            if (safety < herePx + 1.5f) continue; // only step towards real safety
+                            if (safety < hereSafety + 1.5f) continue; // only step towards real safety
                             // Safety is capped at 6, so beyond that shorter moves win. Safety 5 at
                             // ring 3 scores 10 − 0.9 = 9.1.
                             float score = Math.Min(safety, 6) * 2f - ring * 0.3f;
@@ -404,8 +404,8 @@ public partial class Plugin
                                 score -= Vector2.Distance(Util.ToPixelPos(tile), pc.pos) / 16f * 0.4f;
                             // The game's destination check runs last, only for tiles that would
                             // beat the current best.
-                            if (score <= bestSafety || !cc.IsMoveDestinationValid(tile, ally)) continue;
-                            bestSafety = score;
+                            if (score <= bestScore || !cc.IsMoveDestinationValid(tile, ally)) continue;
+                            bestScore = score;
                             best = tile;
                         }
                     // The 2.5 s cooldown applies even when no better tile was found.
@@ -424,7 +424,7 @@ public partial class Plugin
                     retreatStarted[ally] = now;
                     // Logs the first 30 retreats, then every 20th.
                     if (retreatLogs++ < 30 || retreatLogs % 20 == 0)
-                        Log($"RETREAT #{retreatLogs} {ally.GetCombatName()}{(escortAlly ? " (escort)" : "")} hp {ally.hp}/{ally.GetMaxHP()} threat {dist:0.0} tiles -> tile {best} (safety {herePx:0.0} -> {Safety(best, walkers):0.0})");
+                        Log($"RETREAT #{retreatLogs} {ally.GetCombatName()}{(escortAlly ? " (escort)" : "")} hp {ally.hp}/{ally.GetMaxHP()} threat {dist:0.0} tiles -> tile {best} (safety {hereSafety:0.0} -> {Safety(best, walkers):0.0})");
                 }
             } catch (Exception e) {
                 LogOnce("AllyRetreat", e.ToString());

@@ -14,7 +14,7 @@ namespace GeoMythicaAccess
 {
     public partial class Plugin
     {
-        // ---------- dungeon entity scan (feature 2e-3) ----------
+        // ---------- dungeon entity scan ----------
 
         class Ent
         {
@@ -48,9 +48,9 @@ namespace GeoMythicaAccess
             public int repaths;
             public bool solid;             // target tile is blocked (npc, box, torch)
             public HashSet<int> ignoreKeys = new HashSet<int>();
-            public float bumpUntil;        // bump speech holds off until this time
-            public Vector2 bump;           // last bump direction (-1/0/1 per axis), for the sound
-            public bool bumping;           // bump sound loops while held (roll/run)
+            public float bumpUntil;        // the closing nudge toward a solid target ends at this time
+            public Vector2 bump;           // nudge direction (-1/0/1 per axis), fed to the move axes
+            public bool bumping;           // the closing nudge is being pushed
         }
 
         // ---------- exit info sheet ----------

@@ -184,8 +184,8 @@ namespace GeoMythicaAccess
                         // Current combat state, for tracing stuck combats.
                         if (gm.dungeon != null && gm.dungeon.combatController != null)
                         {
-                            CombatController cc0 = gm.dungeon.combatController;
-                            Log("TEST DRIVER combat: active=" + cc0.active + " state=" + cc0.state + " menuState=" + cc0.menuState + " items=" + cc0.menuItems.Count + " sel=" + cc0.menuSelection + " menuLocked=" + cc0.menuLocked + " commandsLocked=" + cc0.commandsLocked + " mode=" + gm.dungeon.mode + " groups=" + gm.dungeon.monsterGroupInstances.Count);
+                            CombatController cc = gm.dungeon.combatController;
+                            Log("TEST DRIVER combat: active=" + cc.active + " state=" + cc.state + " menuState=" + cc.menuState + " items=" + cc.menuItems.Count + " sel=" + cc.menuSelection + " menuLocked=" + cc.menuLocked + " commandsLocked=" + cc.commandsLocked + " mode=" + gm.dungeon.mode + " groups=" + gm.dungeon.monsterGroupInstances.Count);
                         }
                         break;
                     case "unlockmenu":
@@ -316,7 +316,7 @@ namespace GeoMythicaAccess
                                     CharacterInstance pc = gm.dungeon.GetPlayerCharacter();
                                     // Places the player at the hotspot's centre so the walk-on
                                     // trigger fires.
-                                    pc.pos = new Vector2((float)h.rect.center.x, (float)h.rect.center.y);
+                                    pc.pos = h.rect.center;
                                     Log("TEST DRIVER: moved to exit '" + t.exitLabel + "'");
                                     break;
                                 }
@@ -587,29 +587,29 @@ namespace GeoMythicaAccess
                         }
                     case "enemyto":
                         {
-                            string[] e2 = arg.Split(' ');
+                            string[] words = arg.Split(' ');
                             CombatController cc = gm.dungeon == null ? null : gm.dungeon.combatController;
-                            CharacterInstance pc = gm.gameData.party[int.Parse(e2[1])];
-                            if (cc == null || pc == null) { Log("TEST DRIVER enemyto: no combat or no ally"); break; }
-                            NpcInstance en = cc.npcs[int.Parse(e2[0])];
+                            CharacterInstance ally = gm.gameData.party[int.Parse(words[1])];
+                            if (cc == null || ally == null) { Log("TEST DRIVER enemyto: no combat or no ally"); break; }
+                            NpcInstance en = cc.npcs[int.Parse(words[0])];
                             // Offsets here are tiles but may be fractional. The enemy is also
                             // aimed at that ally.
-                            en.pos = new Vector2(pc.pos.x + float.Parse(e2[2], CultureInfo.InvariantCulture) * 16f, pc.pos.y + float.Parse(e2[3], CultureInfo.InvariantCulture) * 16f);
+                            en.pos = new Vector2(ally.pos.x + float.Parse(words[2], CultureInfo.InvariantCulture) * 16f, ally.pos.y + float.Parse(words[3], CultureInfo.InvariantCulture) * 16f);
                             en.velocity = Vector2.zero;
-                            en.target = pc;
-                            Log("TEST DRIVER: enemy " + e2[0] + " " + en.GetCombatName() + " to " + en.pos + ", ally " + pc.GetCombatName() + " at " + pc.pos + ", target set");
+                            en.target = ally;
+                            Log("TEST DRIVER: enemy " + words[0] + " " + en.GetCombatName() + " to " + en.pos + ", ally " + ally.GetCombatName() + " at " + ally.pos + ", target set");
                             break;
                         }
                     case "allyto":
                         {
                             string[] a = arg.Split(' ');
-                            CharacterInstance pc = gm.gameData.party[int.Parse(a[0])];
-                            CharacterInstance pl = gm.dungeon == null ? null : gm.dungeon.GetPlayerCharacter();
-                            if (pc == null || pl == null) break;
-                            pc.pos = new Vector2(pl.pos.x + int.Parse(a[1]) * 16f, pl.pos.y + int.Parse(a[2]) * 16f);
-                            pc.velocity = Vector2.zero;
-                            pc.destinationTile = null;
-                            Log("TEST DRIVER: ally " + pc.GetCombatName() + " to " + pc.pos + " (player at " + pl.pos + ")");
+                            CharacterInstance ally = gm.gameData.party[int.Parse(a[0])];
+                            CharacterInstance player = gm.dungeon == null ? null : gm.dungeon.GetPlayerCharacter();
+                            if (ally == null || player == null) break;
+                            ally.pos = new Vector2(player.pos.x + int.Parse(a[1]) * 16f, player.pos.y + int.Parse(a[2]) * 16f);
+                            ally.velocity = Vector2.zero;
+                            ally.destinationTile = null;
+                            Log("TEST DRIVER: ally " + ally.GetCombatName() + " to " + ally.pos + " (player at " + player.pos + ")");
                             break;
                         }
                     case "escort":
