@@ -200,7 +200,7 @@ public partial class Plugin
             AddToggle("Easier fights", () => Sfx.easyOn, v => Sfx.easyOn = v);
             AddToggle("Ally retreat, easier fights only", () => Sfx.allyRetreat, v => Sfx.allyRetreat = v);
             AddToggle("Protect ally warning", () => Sfx.escortOn, v => Sfx.escortOn = v);
-            AddToggle("AddToggle walks to the target", () => Sfx.tWalkOn, v => Sfx.tWalkOn = v);
+            AddToggle("T walks to the target", () => Sfx.tWalkOn, v => Sfx.tWalkOn = v);
             AddToggle("Combat auto walk", () => Sfx.combatWalkOn, v => Sfx.combatWalkOn = v);
             AddToggle("Keep walking to the next enemy", () => Sfx.combatWalkChain, v => Sfx.combatWalkChain = v);
             AddToggle("Hit sounds", () => Sfx.hitOn, v => Sfx.hitOn = v);

@@ -288,7 +288,7 @@ namespace GeoMythicaAccess
             int pcol = TileCol(pc.pos.x), prow = TileRow(pc.pos.y);
             for (int i = w.idx; i < w.path.Count; i++)   // leg to leg, never backwards
                 if (w.path[i].x == pcol && w.path[i].y == prow) w.idx = i + 1;
-            // Arrival is either past the last leg, or on the last leg within 3 pcol of that tile's
+            // Arrival is either past the last leg, or on the last leg within 3 px of that tile's
             // pixel position.
             if (w.idx >= w.path.Count || (w.idx == w.path.Count - 1 && Vector2.Distance(TilePix(w.path[w.idx]), pc.pos) < 3f))
             {
@@ -312,7 +312,7 @@ namespace GeoMythicaAccess
                 ArriveWalk(w);
                 return;
             }
-            // Progress means moving more than 0.4 pcol since the last recorded spot. After 1.2 s
+            // Progress means moving more than 0.4 px since the last recorded spot. After 1.2 s
             // without it, a new route is tried.
             if ((pc.pos - w.lastPos).magnitude > 0.4f) { w.lastPos = pc.pos; w.lastMoveT = now; }
             else if (now - w.lastMoveT > 1.2f && !Repath(w, pcol, prow)) StopWalk("Stopped, blocked", true);
