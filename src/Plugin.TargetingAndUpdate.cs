@@ -215,16 +215,7 @@ namespace GeoMythicaAccess
             }
             // This is reached only when no auto-target belongs to this character.
             if (!allowNearest) return null;
-            CombatController cc = gm.dungeon.combatController;
-            ActorInstance best = null;
-            float bd = float.MaxValue;
-            foreach (NpcInstance n in cc.npcs)
-            {
-                if (!Alive(n)) continue;
-                float dd = Vector2.Distance(n.pos, p.pos);
-                if (dd < bd) { bd = dd; best = n; }
-            }
-            return best;
+            return NearestEnemy(p);
         }
 
         private static ActorInstance NearestEnemy(CharacterInstance p)
